@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using LethalReplay.Format;
 using LethalReplay.Util;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -205,9 +205,9 @@ internal sealed class ReplayRecorder : MonoBehaviour
         {
             // A closing tick stamped with the end time, then the End marker. The last timestamp in
             // the stream equals the duration.
-            _writer!.Write((byte)Instr.TickBegin);
+            _writer!.Write((byte)Rec.Frame);
             _writer.Write(end);
-            _writer.Write((byte)Instr.End);
+            _writer.Write((byte)Rec.End);
             _writer.Flush();
         }
         catch (Exception e)
@@ -334,7 +334,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
     private void Tick(float t)
     {
         var w = _writer!;
-        w.Write((byte)Instr.TickBegin);
+        w.Write((byte)Rec.Frame);
         w.Write(t);
 
         // Scanning runs every 0.5 s inside the tick, so spawn and gone records belong to that
@@ -362,7 +362,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
                 if ((p.isPlayerDead) && !e.WasDead)
                 {
                     _deaths++;
-                    w.Write((byte)Instr.Event); w.Write($"{p.playerUsername} died ({p.causeOfDeath})");
+                    w.Write((byte)Rec.Marker); w.Write($"{p.playerUsername} died ({p.causeOfDeath})");
                 }
                 e.WasDead = p.isPlayerDead;
                 // Only controlled or dead players are counted, which skips empty slots.
@@ -414,7 +414,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
             {
                 var te = _entities[k];
                 te.Dispose();
-                _writer!.Write((byte)Instr.Gone); _writer.Write(te.Id);
+                _writer!.Write((byte)Rec.Despawn); _writer.Write(te.Id);
                 _entities.Remove(k);
                 if (te.Root != null)
                     _byRoot.Remove(te.Root);
@@ -463,13 +463,13 @@ internal sealed class ReplayRecorder : MonoBehaviour
     public void OnPower(bool on)
     {
         if (!IsRecording) return;
-        _writer!.Write((byte)Instr.Power); _writer.Write(on);
+        _writer!.Write((byte)Rec.Power); _writer.Write(on);
     }
 
     public void OnFlicker()
     {
         if (!IsRecording) return;
-        _writer!.Write((byte)Instr.Flicker);
+        _writer!.Write((byte)Rec.Flicker);
     }
 
     public void OnSound(AudioSource src, AudioClip? clip, SoundAction action, float volumeScale)
@@ -500,7 +500,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
             var pitch = src.pitch;
             var loop = src.loop;
 
-            _writer!.Write((byte)Instr.Sound);
+            _writer!.Write((byte)Rec.Sound);
             _writer.Write(id);
             _writer.Write((byte)action);
             if (action != SoundAction.Stop)
@@ -569,7 +569,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
         var mixer = src.outputAudioMixerGroup ? src.outputAudioMixerGroup.name : "";
 
         int id = _nextSoundId++;
-        _writer!.Write((byte)Instr.DefineSoundSource);
+        _writer!.Write((byte)Rec.SoundSource);
         _writer.Write(id);
         _writer.Write(owner != null ? owner.Id : -1);
         _writer.Write(path);
@@ -603,7 +603,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
             return;
         _lastWorld = signature;
 
-        w.Write((byte)Instr.World);
+        w.Write((byte)Rec.World);
         w.Write(time);
         w.Write(norm);
         IO.Write(w, pos);
@@ -656,7 +656,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
             if (!_lastTrigger.TryGetValue(key, out var old) || old != value)
             {
                 _lastTrigger[key] = value;
-                w.Write((byte)Instr.OldDoor); w.Write(key); w.Write(value);
+                w.Write((byte)Rec.Trigger); w.Write(key); w.Write(value);
             }
         }
 
@@ -669,7 +669,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
             if (!_lastBigDoor.TryGetValue(key, out var old) || old != open)
             {
                 _lastBigDoor[key] = open;
-                w.Write((byte)Instr.BigDoor); w.Write(key); w.Write(open);
+                w.Write((byte)Rec.BigDoor); w.Write(key); w.Write(open);
             }
         }
     }
@@ -714,7 +714,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
             // chain by 0.02 s.
             st.LastEnd = start + ss.Length / (double)rate;
 
-            _writer!.Write((byte)Instr.Voice);
+            _writer!.Write((byte)Rec.Audio);
             _writer.Write(entityId);
             _writer.Write((byte)a.Channel);
             _writer.Write(start);

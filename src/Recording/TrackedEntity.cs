@@ -267,7 +267,7 @@ namespace LethalReplay.Recording
         {
             // Field order is the spawn record layout. The four path lists fix the indices that
             // later State, RendererMaterial and transform records refer to.
-            w.Write((byte)RecordTag.Spawn);
+            w.Write((byte)Rec.Spawn);
             w.Write(Id);
             w.Write((byte)Kind);
             w.Write(PrefabKey ?? "");
@@ -392,7 +392,7 @@ namespace LethalReplay.Recording
             // Nothing changed, so no State record is written for this entity this frame.
             if (flags == StateFlags.None) return;
 
-            w.Write((byte)RecordTag.State);
+            w.Write((byte)Rec.State);
             w.Write(Id);
             w.Write((byte)flags);
 
@@ -472,7 +472,7 @@ namespace LethalReplay.Recording
             {
                 _lastMeta = meta;
                 DisplayName = p.playerUsername; // nametag must follow the live name, not the one captured at spawn
-                w.Write((byte)RecordTag.PlayerMeta);
+                w.Write((byte)Rec.PlayerMeta);
                 w.Write(Id);
                 w.Write(p.playerUsername ?? "");
                 w.Write(p.playerSteamId);
@@ -494,7 +494,7 @@ namespace LethalReplay.Recording
                 if ((cp - _lastCamPos).sqrMagnitude > PosEpsilonSqr || Mathf.Abs(Quaternion.Dot(cr, _lastCamRot)) < RotDotThreshold)
                 {
                     _lastCamPos = cp; _lastCamRot = cr;
-                    w.Write((byte)RecordTag.CamPose);
+                    w.Write((byte)Rec.PlayerCamera);
                     w.Write(Id);
                     IO.Write(w, cp);
                     IO.Write(w, cr);
@@ -514,7 +514,7 @@ namespace LethalReplay.Recording
                 // nothing.
                 if (n == null || n == _lastSuits[i]) continue;
                 _lastSuits[i] = n;
-                w.Write((byte)RecordTag.RendererMaterial);
+                w.Write((byte)Rec.Material);
                 w.Write(Id);
                 w.Write((ushort)i);
                 w.Write(n);
@@ -530,7 +530,7 @@ namespace LethalReplay.Recording
                 if (key != (_lastCosmetics ?? ""))
                 {
                     _lastCosmetics = key;
-                    w.Write((byte)RecordTag.Cosmetics);
+                    w.Write((byte)Rec.Cosmetics);
                     w.Write(Id);
                     IO.WriteStrings(w, cos ?? new string[0]);
                 }

@@ -335,7 +335,7 @@ namespace LethalReplay.UI
             if (!string.IsNullOrEmpty(rec.LastMessage) && Time.unscaledTime - rec.LastMessageTime < 6f)
             {
                 var rect = new Rect(w - 640f, 52f, 626f, 58f);
-                _ui.Box(rect, UiKit.Panel, UiKit.OrangeDim, border: false);
+                _ui.Box(rect, UiKit.Panel, UiKit.OrangeDim, blocksClicks: false);
                 _ui.Text(new Rect(rect.x + 12f, rect.y + 4f, rect.width - 24f, rect.height - 8f),
                     rec.LastMessage, 18f, UiKit.Orange, TextAlignmentOptions.MidlineLeft, wrap: true);
             }
@@ -403,7 +403,7 @@ namespace LethalReplay.UI
             y += 42f;
 
             var theater = Theater;
-            bool canOpen = ReplayTheater.CanOpen(out var reasonNo, mainMenu: false);
+            bool canOpen = ReplayTheater.CanOpen(out var reasonNo);
             string reason = canOpen ? "Replays play in a private offline session: nobody can join, and none of your" +
                 " saves are touched." : reasonNo;
             _ui.Text(new Rect(x, y, right - x, 30f), reason, 17f,
@@ -480,8 +480,9 @@ namespace LethalReplay.UI
                 // The first click arms SURE? for 3 s. Arming another row moves the confirmation
                 // there.
                 bool confirming = _confirmDelete == path && Time.unscaledTime < _confirmUntil;
-                if (_ui.Button(new Rect(row.xMax - 120f, row.y + 22f, 104f, 52f),
-                    confirming ? "SURE?" : "DELETE", enabled: !recording, danger: confirming, size: 20f))
+                var deleteRect = new Rect(row.xMax - 120f, row.y + 22f, 104f, 52f);
+                if (confirming) _ui.Box(deleteRect, UiKit.Red, blocksClicks: false);
+                if (_ui.Button(deleteRect, confirming ? "SURE?" : "DELETE", enabled: !recording, size: 20f))
                 {
                     if (confirming)
                     {
@@ -542,7 +543,7 @@ namespace LethalReplay.UI
                 // Nothing is clickable in this mode, so say how to change that instead of
                 // drawing a panel full of controls that do not respond.
                 var hint = new Rect(w / 2f - 280f, h - barH - 40f, 560f, 32f);
-                _ui.Box(hint, UiKit.Panel, border: false);
+                _ui.Box(hint, UiKit.Panel, blocksClicks: false);
                 _ui.Text(hint, $"PRESS [{Plugin.CursorKey.Value}] OR [ESC] TO USE THE CONTROLS", 17f, UiKit.OrangeDim, TextAlignmentOptions.Center);
             }
 
@@ -582,7 +583,7 @@ namespace LethalReplay.UI
             {
                 // Keeps the 400 px tooltip at least 8 px inside both screen edges.
                 var tip = new Rect(Mathf.Clamp(_ui.Mouse.x - 200f, 8f, w - 408f), rail.y - 50f, 400f, 34f);
-                _ui.Box(tip, UiKit.Panel, UiKit.Red, border: false);
+                _ui.Box(tip, UiKit.Panel, UiKit.Red, blocksClicks: false);
                 _ui.Text(tip, noteAtCursor, 17f, UiKit.Orange, TextAlignmentOptions.Center);
             }
 
@@ -599,7 +600,7 @@ namespace LethalReplay.UI
             }
             if (_ui.Button(Next(48f), "|<", size: 20f)) s.Seek(0f);
             if (_ui.Button(Next(60f), "-5S", size: 20f)) s.Seek(s.Clock.Time - 5f);
-            if (_ui.Button(Next(100f), s.Clock.Playing ? "PAUSE" : "PLAY", size: 20f, active: !s.Clock.Playing))
+            if (_ui.Button(Next(100f), s.Clock.Playing ? "PAUSE" : "PLAY", size: 20f, selected: !s.Clock.Playing))
             {
                 // Pressing play at the end, within 10 ms of it, restarts from the beginning.
                 if (!s.Clock.Playing && s.Clock.Time >= data.Duration - 0.01f)
@@ -623,10 +624,10 @@ namespace LethalReplay.UI
                 (s.Target >= 0 && s.Target < data.Players.Count ? data.Players[s.Target].NameAt(s.Clock.Time) : "?") +
                 (s.Mode == CamMode.FirstPerson ? " (1ST)" : " (3RD)");
             _ui.Text(Next(250f), "CAM: " + camera, 20f, null, TextAlignmentOptions.MidlineLeft);
-            if (_ui.Button(Next(100f), "FREE [F]", active: s.Mode == CamMode.Free, size: 20f)) s.FreeCam();
+            if (_ui.Button(Next(100f), "FREE [F]", selected: s.Mode == CamMode.Free, size: 20f)) s.FreeCam();
             if (_ui.Button(Next(140f), "KEYFRAME [K]", size: 20f)) s.AddKeyframe();
             if (_ui.Button(Next(110f), s.Mode == CamMode.Path ? "PATH: ON" : "PATH [P]", enabled: s.PathKeys.Count >= 2,
-                active: s.Mode == CamMode.Path, size: 20f))
+                selected: s.Mode == CamMode.Path, size: 20f))
             {
                 // Leaving path mode falls back to the free camera.
                 s.Mode = s.Mode == CamMode.Path ? CamMode.Free : CamMode.Path;
@@ -671,7 +672,7 @@ namespace LethalReplay.UI
                 bool chosen = s.Target == i && (s.Mode == CamMode.FirstPerson || s.Mode == CamMode.ThirdPerson);
                 // A player who is not present at this time is shown struck through.
                 string label = alive ? name : "<s>" + name + "</s>";
-                if (_ui.Button(Next(rw), label, size: 19f, active: chosen))
+                if (_ui.Button(Next(rw), label, size: 19f, selected: chosen))
                 {
                     // Shift-click follows in third person, a plain click in first person.
                     bool keyboard = Keyboard.current != null && Keyboard.current.shiftKey.isPressed;
@@ -700,7 +701,7 @@ namespace LethalReplay.UI
             if (!string.IsNullOrEmpty(Theater.Warning))
             {
                 var warn = new Rect(w / 2f - 470f, 14f, 940f, 58f);
-                _ui.Box(warn, UiKit.Panel, UiKit.Yellow, border: false);
+                _ui.Box(warn, UiKit.Panel, UiKit.Yellow, blocksClicks: false);
                 _ui.Text(new Rect(warn.x + 14f, warn.y + 4f, warn.width - 28f, warn.height - 8f), Theater.Warning,
                     17f, UiKit.Yellow, TextAlignmentOptions.MidlineLeft, wrap: true);
             }
@@ -778,7 +779,7 @@ namespace LethalReplay.UI
                 float width = Mathf.Clamp(name.Length * 11f + 20f, 60f, 260f);
                 // The tag sits 30 px above the head point.
                 var rect = new Rect(x - width / 2f, y - 30f, width, 26f);
-                _ui.Box(rect, new Color(0f, 0f, 0f, 0.55f), border: false);
+                _ui.Box(rect, new Color(0f, 0f, 0f, 0.55f), blocksClicks: false);
                 _ui.Text(rect, name, 18f, Color.white, TextAlignmentOptions.Center);
             }
         }
