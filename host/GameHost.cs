@@ -90,7 +90,7 @@ public sealed class GameHost
             switch (args[0].ToLowerInvariant())
             {
                 case "wait": Wait(Float(args, 1)); return true;
-                case "press": SetKey(args[1], true); Engine.Frame(); SetKey(args[1], false); return true;
+                case "press": SetKey(args[1], true); Engine.Frame(); SetKey(args[1], false); Engine.Frame(); return true;
                 case "down": SetKey(args[1], true); return true;
                 case "up": SetKey(args[1], false); return true;
                 case "mouse": Pointer(args); return true;

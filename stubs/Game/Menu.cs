@@ -10,6 +10,7 @@ using Steamworks;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
@@ -29,7 +30,7 @@ public static class GameScenes
 
     private static void BuildMainMenu()
     {
-        // The two managers live on across scene loads, so only the first menu creates them.
+        // The managers and settings live on across scene loads, so only the first menu creates them.
         if (NetworkManager.Singleton == null)
         {
             var net = new GameObject("NetworkManager");
@@ -44,7 +45,12 @@ public static class GameScenes
             Object.DontDestroyOnLoad(game);
         }
 
-        new GameObject("IngamePlayerSettings").AddComponent<IngamePlayerSettings>();
+        if (IngamePlayerSettings.Instance == null)
+        {
+            var settings = new GameObject("IngamePlayerSettings");
+            settings.AddComponent<IngamePlayerSettings>();
+            Object.DontDestroyOnLoad(settings);
+        }
 
         var menuObject = new GameObject("MenuManager");
         var loading = new GameObject("LoadingScreen");
@@ -67,6 +73,7 @@ public class MenuManager : MonoBehaviour
     {
         // Reaching the menu ends a disconnect.
         if (GameNetworkManager.Instance != null) GameNetworkManager.Instance.isDisconnecting = false;
+        GameLog.Write("main menu");
     }
 
     public void SetLoadingScreen(bool isLoading, RoomEnter result = RoomEnter.Error, string overrideMessage = "")
@@ -246,11 +253,16 @@ public class GameNetworkManager : MonoBehaviour
     }
 }
 
+/// <summary>The player's settings and input actions; the actions fire on their keys while enabled.</summary>
 public class IngamePlayerSettings : MonoBehaviour
 {
     public static IngamePlayerSettings Instance;
 
     public Settings settings = new Settings();
+    public InputAction jumpAction;
+    public InputAction interactAction;
+    public InputAction crouchAction;
+    private readonly List<(InputAction Action, Key Key)> _bindings = new List<(InputAction, Key)>();
 
     [Serializable]
     public class Settings
@@ -263,6 +275,30 @@ public class IngamePlayerSettings : MonoBehaviour
     private void Awake()
     {
         Instance = this;
+        jumpAction = Bind("Jump", Key.Space);
+        interactAction = Bind("Interact", Key.E);
+        crouchAction = Bind("Crouch", Key.LeftCtrl);
+    }
+
+    private InputAction Bind(string name, Key key)
+    {
+        var action = new InputAction(name);
+        action.Enable();
+        _bindings.Add((action, key));
+        return action;
+    }
+
+    private void Update()
+    {
+        var keyboard = Keyboard.current;
+        if (keyboard == null) return;
+        foreach (var (action, key) in _bindings)
+            if (keyboard[key].wasPressedThisFrame) action.Perform();
+    }
+
+    private void OnDestroy()
+    {
+        foreach (var (action, _) in _bindings) action.Disable();
     }
 }
 

@@ -109,11 +109,30 @@ namespace GameNetcodeStuff
         public float holdInteractProgress;
 
         private bool IsLocal => GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController == this;
-        private bool CanAct => isPlayerControlled && !isPlayerDead && !disableMoveInput;
+        private bool CanAct => IsLocal && isPlayerControlled && !isPlayerDead && !disableMoveInput;
+        private IngamePlayerSettings _input;
+
+        private void Start()
+        {
+            _input = IngamePlayerSettings.Instance;
+            if (_input == null) return;
+            _input.jumpAction.performed += Jump_performed;
+            _input.interactAction.performed += Interact_performed;
+            _input.crouchAction.performed += Crouch_performed;
+        }
+
+        private void OnDestroy()
+        {
+            if (_input == null) return;
+            _input.jumpAction.performed -= Jump_performed;
+            _input.interactAction.performed -= Interact_performed;
+            _input.crouchAction.performed -= Crouch_performed;
+        }
 
         private void Update()
         {
             if (!IsLocal || !isPlayerControlled || isPlayerDead) return;
+            isHoldingInteract = Keyboard.current != null && Keyboard.current.eKey.isPressed;
             SetHoverTipAndCurrentInteractTrigger();
             ClickHoldInteraction();
         }
