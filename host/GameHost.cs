@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -57,9 +56,10 @@ public sealed class GameHost
         var plugins = new List<Assembly> { typeof(LethalReplay.Plugin).Assembly };
         if (_mods)
         {
-            plugins.Add(typeof(MoreCompany.MainClass).Assembly);
+            // Loaded by name: naming their types here would load them into every game.
+            plugins.Add(Assembly.Load("MoreCompany"));
             // Mirage has no plug-in class here; loading its assembly is what makes it findable.
-            RuntimeHelpers.RunClassConstructor(typeof(Mirage.Unity.AudioStream.AudioStream).TypeHandle);
+            Assembly.Load("Mirage");
         }
         Chainloader.LoadPlugins(plugins.ToArray());
         Engine.Frame();
@@ -100,10 +100,29 @@ public sealed class GameHost
                 case "screen": foreach (var l in Screen()) Print(l); return true;
                 case "scene": foreach (var l in Scene(args.Length > 1 ? string.Join(" ", args.Skip(1)) : "")) Print(l); return true;
                 case "quit": Engine.Quit(); Quit = true; return true;
+                case "host": GameActions.Host(); return true;
+                case "join": GameActions.Join(Rest(args, 1)); return true;
+                case "land": GameActions.Land(args[1], args.Length > 2 ? int.Parse(args[2], CultureInfo.InvariantCulture) : null); return true;
+                case "move": GameActions.Move(args[1], Vector(args, 2), args.Length > 5 ? Float(args, 5) : 0f); return true;
+                case "hurt": GameActions.Hurt(args[1], int.Parse(args[2], CultureInfo.InvariantCulture)); return true;
+                case "kill": GameActions.Kill(args[1]); return true;
+                case "suit": GameActions.Suit(args[1], Rest(args, 2)); return true;
+                case "grab": GameActions.Grab(args[1], Rest(args, 2)); return true;
+                case "talk": GameActions.Talk(args[1], Float(args, 2), args.Length > 3 && args[3] == "walkie"); return true;
+                case "door": GameActions.Door(int.Parse(args[1], CultureInfo.InvariantCulture), OnOff(args[2], "open", "close")); return true;
+                case "bigdoor": GameActions.BigDoor(int.Parse(args[1], CultureInfo.InvariantCulture), OnOff(args[2], "open", "close")); return true;
+                case "power": GameActions.Power(OnOff(args[1], "on", "off")); return true;
+                case "flicker": GameActions.Flicker(); return true;
+                case "sound": GameActions.Sound(args[1], args[2], args.Length > 3 ? args[3] : "oneshot"); return true;
+                case "spawn": GameActions.Spawn(string.Join(" ", args.Skip(1).Take(args.Length - 4)), Vector(args, args.Length - 3)); return true;
+                case "cosmetic": GameActions.Cosmetic(args[1], Rest(args, 2)); return true;
+                case "mimic": GameActions.Mimic(args[1], Float(args, 2)); return true;
+                case "leave": GameActions.Leave(); return true;
+                case "disconnect": GameActions.Disconnect(); return true;
                 default: Print($"[host] unknown command: {args[0]}"); return false;
             }
         }
-        catch (Exception e) when (e is FormatException or IndexOutOfRangeException or ArgumentException)
+        catch (Exception e) when (e is FormatException or IndexOutOfRangeException or ArgumentException or InvalidOperationException)
         {
             Print($"[host] {line.Trim()}: {e.Message}");
             return false;
@@ -165,6 +184,12 @@ public sealed class GameHost
         foreach (var root in Engine.RootObjects()) Walk(root.transform, "");
         return lines;
     }
+
+    static string Rest(string[] args, int from) => from < args.Length ? string.Join(" ", args.Skip(from)) : throw new IndexOutOfRangeException("missing argument");
+    static Vector3 Vector(string[] args, int i) => new(Float(args, i), Float(args, i + 1), Float(args, i + 2));
+
+    static bool OnOff(string word, string on, string off) =>
+        word == on || (word == off ? false : throw new FormatException($"expected {on} or {off}"));
 
     static float Float(string[] args, int i) => float.Parse(args[i], CultureInfo.InvariantCulture);
 }

@@ -1,5 +1,6 @@
 // Stand-in for the Dissonance voice chat package the game ships (comms, player voice states, the recorded-mic
-// subscription and the per-player playback filter); no microphone or codec here, blocks are handed in by callers.
+// subscription and the per-player playback filter); no microphone or codec here: the local "mic" is a made-up
+// voice while the local player talks, and remote voices are queued on their playback component.
 using System;
 using System.Collections.Generic;
 using Dissonance.Audio.Capture;
@@ -28,6 +29,26 @@ namespace Dissonance
         private readonly List<IMicrophoneSubscriber> _micSubscribers = new List<IMicrophoneSubscriber>();
         private readonly VoicePlayerState _local = new VoicePlayerState("Player", true);
         private bool _muted;
+        private float _talkUntil = -1f;
+        private readonly VoiceSynth _mic = new VoiceSynth(140f, 48000);
+        private static readonly WaveFormat MicFormat = WaveFormat.CreateIeeeFloatWaveFormat(48000, 1);
+
+        /// <summary>The local player talks into the mic for the given seconds (with push-to-talk, only while its key is held).</summary>
+        public void Talk(float seconds) => _talkUntil = Time.unscaledTime + seconds;
+
+        private void Update()
+        {
+            var settings = IngamePlayerSettings.Instance != null ? IngamePlayerSettings.Instance.settings : null;
+            bool keyHeld = settings == null || !settings.pushToTalk
+                           || (UnityEngine.InputSystem.Keyboard.current?[settings.pushToTalkKey].isPressed ?? false);
+            bool speaking = Time.unscaledTime < _talkUntil && !_muted && keyHeld;
+            if (speaking != _local.IsSpeaking)
+            {
+                _local.IsSpeaking = speaking;
+                GameLog.Write($"{_local.Name} {(speaking ? "is speaking" : "stopped speaking")}");
+            }
+            if (speaking) DeliverMicrophoneData(new ArraySegment<float>(_mic.Next(Mathf.RoundToInt(Time.unscaledDeltaTime * 48000))), MicFormat);
+        }
 
         public string LocalPlayerName
         {

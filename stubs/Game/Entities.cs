@@ -11,12 +11,47 @@ public class EnemyType : ScriptableObject
     public bool isDaytimeEnemy;
 }
 
+/// <summary>An enemy: it wanders around where it came in (not while something else moves it).</summary>
 public class EnemyAI : MonoBehaviour
 {
     public EnemyType enemyType;
     public int enemyHP = 3;
     public bool isEnemyDead;
     public bool isOutside;
+    public bool inSpecialAnimation;
+    public float wanderSpeed = 1.5f;
+
+    private System.Random _random;
+    private Vector3 _home, _target;
+
+    private void Awake()
+    {
+        // Mirage, when loaded, gives every enemy a stream it can mimic voices through.
+        var stream = GameMods.MirageStream;
+        if (stream != null && GetComponent(stream) == null) gameObject.AddComponent(stream);
+    }
+
+    private void Start()
+    {
+        _random = new System.Random(GetInstanceID());
+        _home = _target = transform.position;
+    }
+
+    private void Update()
+    {
+        if (inSpecialAnimation || isEnemyDead) return;
+        if ((transform.position - _target).sqrMagnitude < 0.01f)
+            _target = _home + new Vector3((float)_random.NextDouble() * 8f - 4f, 0f, (float)_random.NextDouble() * 8f - 4f);
+        var next = Vector3.MoveTowards(transform.position, _target, wanderSpeed * Time.deltaTime);
+        if (next != transform.position) transform.rotation = Quaternion.LookRotation(next - transform.position);
+        transform.position = next;
+    }
+
+    /// <summary>Something else moved it: it wanders around its new place from now on.</summary>
+    public void SetHome(Vector3 position)
+    {
+        _home = _target = position;
+    }
 
     private void OnDestroy()
     {
@@ -45,6 +80,16 @@ public class GrabbableObject : MonoBehaviour
     public bool isInShipRoom;
     public bool isInFactory = true;
     public int scrapValue;
+
+    public string ItemName => itemProperties != null ? itemProperties.itemName : name;
+
+    private void Update()
+    {
+        var som = StartOfRound.Instance;
+        if (som == null || som.elevatorTransform == null) return;
+        isInShipRoom = som.IsInShip(transform.position);
+        isInFactory = transform.position.y < -80f;
+    }
 
     public void EnableItemMeshes(bool enable)
     {

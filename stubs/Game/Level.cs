@@ -21,6 +21,7 @@ public class SelectableLevel : ScriptableObject
     public int levelID;
     public LevelWeatherType currentWeather = LevelWeatherType.None;
     public List<EnemyType> OutsideEnemies = new List<EnemyType>();
+    public List<EnemyType> Enemies = new List<EnemyType>();
 }
 
 /// <summary>A door or switch that one interaction flips; the animator follows its value.</summary>
@@ -53,21 +54,47 @@ public class TerminalAccessibleObject : MonoBehaviour
     {
         if (!isPoweredOn || isDoorOpen == open) return;
         isDoorOpen = open;
-        GameLog.Write($"big door {(string.IsNullOrEmpty(objectCode) ? name : objectCode)} {(open ? "opened" : "closed")}");
+        GameLog.Write($"big door {Code} {(open ? "opened" : "closed")}");
+    }
+
+    public string Code => string.IsNullOrEmpty(objectCode) ? name : objectCode;
+
+    /// <summary>The breaker: without power the door keeps its place.</summary>
+    public void SetPowered(bool on)
+    {
+        if (isPoweredOn == on) return;
+        isPoweredOn = on;
+        GameLog.Write($"big door {Code} {(on ? "powered" : "lost power")}");
     }
 }
 
+/// <summary>The mine's lift: its car runs up and down the shaft, 20 m each way.</summary>
 public class MineshaftElevatorController : MonoBehaviour
 {
     public Animator elevatorAnimator;
     public bool elevatorMovingDown;
+
+    private void Update()
+    {
+        var car = elevatorAnimator.transform;
+        float y = Mathf.MoveTowards(car.localPosition.y, elevatorMovingDown ? 0f : 20f, 2f * Time.deltaTime);
+        car.localPosition = new Vector3(0f, y, 0f);
+        if (Mathf.Approximately(y, elevatorMovingDown ? 0f : 20f)) elevatorMovingDown = !elevatorMovingDown;
+        elevatorAnimator.SetBool("ElevatorGoingUp", !elevatorMovingDown);
+    }
 }
 
+/// <summary>A turret: while active its rod sweeps from side to side.</summary>
 public class Turret : MonoBehaviour
 {
     public Animator turretAnimator;
     public Transform turretRod;
     public bool turretActive = true;
+
+    private void Update()
+    {
+        if (turretActive) turretRod.localRotation = Quaternion.Euler(0f, Mathf.Sin(Time.time) * 60f, 0f);
+    }
 }
 
 public class ItemDropship : MonoBehaviour
@@ -76,8 +103,16 @@ public class ItemDropship : MonoBehaviour
     public bool shipLanded;
 }
 
+/// <summary>A spike trap: every few seconds the spikes slam down and go back up.</summary>
 public class SpikeRoofTrap : MonoBehaviour
 {
     public Animator spikeTrapAnimator;
     public bool trapActive = true;
+
+    private void Update()
+    {
+        bool down = trapActive && Time.time % 5f < 0.5f;
+        spikeTrapAnimator.SetBool("Slam", down);
+        spikeTrapAnimator.transform.localPosition = new Vector3(0f, down ? -3.5f : 0f, 0f);
+    }
 }

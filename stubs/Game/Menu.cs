@@ -25,7 +25,9 @@ public static class GameScenes
 {
     public static void Register()
     {
+        GameAssets.Ensure();
         Engine.RegisterScene("MainMenu", BuildMainMenu);
+        Engine.RegisterScene(ShipScene.Name, ShipScene.Build);
     }
 
     private static void BuildMainMenu()
@@ -100,6 +102,8 @@ public class MenuManager : MonoBehaviour
             return;
         }
 
+        // The game answers joins itself unless someone else (the replay theater) already set the callback.
+        if (net.ConnectionApprovalCallback == null) net.ConnectionApprovalCallback = game.ConnectionApproval;
         if (!net.StartHost())
         {
             SetLoadingScreen(false, RoomEnter.Error, "Could not start hosting.");
@@ -109,7 +113,7 @@ public class MenuManager : MonoBehaviour
         game.SubscribeToConnectionCallbacks();
         game.isHostingGame = true;
         game.connectedPlayers = 1;
-        GameLog.Write("hosting");
+        SceneManager.LoadScene(ShipScene.Name);
     }
 }
 
@@ -127,7 +131,7 @@ public class GameNetworkManager : MonoBehaviour
     public int connectedPlayers;
     public int maxAllowedPlayers = 4;
     public int gameVersionNum = 1;
-    public string username = "Player";
+    public string username = "Host";
     public string currentSaveFileName = "SaveFile1";
     public const string GeneralSaveFile = "GeneralSaveData";
 
@@ -269,6 +273,7 @@ public class IngamePlayerSettings : MonoBehaviour
     {
         public float masterVolume = 1f;
         public bool pushToTalk;
+        public Key pushToTalkKey = Key.T;
         public bool micEnabled = true;
     }
 

@@ -93,6 +93,10 @@ namespace GameNetcodeStuff
         public Transform headCostumeContainer;
         public Transform lowerTorsoCostumeContainer;
         public Transform serverItemHolder;
+        public Transform localItemHolder;
+        public GrabbableObject currentlyHeldObjectServer;
+        public bool isHoldingObject;
+        public AudioSource movementAudio;
         public Camera gameplayCamera;
         public Light nightVision;
         public Light nightVisionRadar;
@@ -129,12 +133,65 @@ namespace GameNetcodeStuff
             _input.crouchAction.performed -= Crouch_performed;
         }
 
+        private Vector3 _lastPosition;
+        private float _stride;
+
         private void Update()
         {
+            var som = StartOfRound.Instance;
+            if (isPlayerControlled && som != null)
+            {
+                isInsideFactory = transform.position.y < -80f;
+                isInHangarShipRoom = som.IsInShip(transform.position);
+            }
+            AnimateLegs();
             if (!IsLocal || !isPlayerControlled || isPlayerDead) return;
             isHoldingInteract = Keyboard.current != null && Keyboard.current.eKey.isPressed;
             SetHoverTipAndCurrentInteractTrigger();
             ClickHoldInteraction();
+        }
+
+        /// <summary>The legs swing while the body moves and come back to rest when it stops.</summary>
+        private void AnimateLegs()
+        {
+            float speed = Time.deltaTime > 0f ? (transform.position - _lastPosition).magnitude / Time.deltaTime : 0f;
+            _lastPosition = transform.position;
+            _stride = speed > 0.2f ? _stride + Time.deltaTime * 8f : 0f;
+            var spine = thisPlayerModel != null ? thisPlayerModel.transform.parent.Find("metarig/spine") : null;
+            if (spine == null) return;
+            float swing = Mathf.Sin(_stride) * 30f;
+            var left = spine.Find("thigh.L");
+            var right = spine.Find("thigh.R");
+            if (left != null) left.localRotation = Quaternion.Euler(swing, 0f, 0f);
+            if (right != null) right.localRotation = Quaternion.Euler(-swing, 0f, 0f);
+        }
+
+        /// <summary>Takes an item in hand: it sits at the item holder; an item already in hand is dropped.</summary>
+        public void GrabObject(GrabbableObject item)
+        {
+            DropAllHeldItems();
+            item.transform.SetParent(serverItemHolder, false);
+            item.transform.localPosition = item.itemProperties != null ? item.itemProperties.positionOffset : Vector3.zero;
+            item.transform.localRotation = Quaternion.Euler(item.itemProperties != null ? item.itemProperties.rotationOffset : Vector3.zero);
+            item.isHeld = true;
+            item.playerHeldBy = this;
+            currentlyHeldObjectServer = item;
+            isHoldingObject = true;
+            GameLog.Write($"{playerUsername} picked up {item.ItemName}");
+        }
+
+        public void DropAllHeldItems()
+        {
+            var item = currentlyHeldObjectServer;
+            currentlyHeldObjectServer = null;
+            isHoldingObject = false;
+            if (item == null) return;
+            item.transform.SetParent(null, true);
+            item.transform.position = transform.position + Vector3.up * 0.3f;
+            item.transform.rotation = Quaternion.identity;
+            item.isHeld = false;
+            item.playerHeldBy = null;
+            GameLog.Write($"{playerUsername} dropped {item.ItemName}");
         }
 
         public void DamagePlayer(int damageNumber, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown,
@@ -154,8 +211,14 @@ namespace GameNetcodeStuff
             isPlayerControlled = false;
             health = 0;
             this.causeOfDeath = causeOfDeath;
+            holdingWalkieTalkie = speakingToWalkieTalkie = false;
+            DropAllHeldItems();
             GameLog.Write($"{playerUsername} died ({causeOfDeath})");
             if (spawnBody) SpawnDeadBody(bodyVelocity, causeOfDeath, deathAnimation);
+            // With nobody left alive the ship leaves on its own.
+            var som = StartOfRound.Instance;
+            if (som != null && System.Array.TrueForAll(som.allPlayerScripts, p => !p.isPlayerControlled || p.isPlayerDead))
+                som.ShipLeaveAutomatically();
         }
 
         private void SpawnDeadBody(Vector3 bodyVelocity, CauseOfDeath cause, int deathAnimation)
@@ -166,11 +229,9 @@ namespace GameNetcodeStuff
             var prefab = ragdolls[Mathf.Clamp(deathAnimation, 0, ragdolls.Count - 1)];
             if (prefab == null) return;
 
-            var body = Object.Instantiate(prefab);
-            body.transform.SetPositionAndRotation(transform.position, transform.rotation);
-            body.SetActive(true);
+            var body = Object.Instantiate(prefab, transform.position, transform.rotation);
             deadBody = body.GetComponent<DeadBodyInfo>();
-            if (deadBody == null) deadBody = body.AddComponent<DeadBodyInfo>();
+            foreach (var r in body.GetComponentsInChildren<SkinnedMeshRenderer>()) r.sharedMaterial = thisPlayerModel.sharedMaterial;
             deadBody.playerScript = this;
             deadBody.playerObjectId = som.allPlayerScripts != null ? System.Array.IndexOf(som.allPlayerScripts, this) : -1;
             deadBody.causeOfDeath = cause;
