@@ -3,8 +3,10 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using Host;
 using LethalReplay.Format;
+using LethalReplay.Playback;
 using UnityEngine;
 using Xunit;
 
@@ -13,15 +15,26 @@ using Xunit;
 namespace Tests;
 
 /// <summary>A started game in its own folder, driven through the host as a player would.</summary>
-public sealed class Play : IDisposable
+internal sealed class Play : IDisposable
 {
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "lr-" + Guid.NewGuid().ToString("N"));
     public readonly GameHost Host;
     public string Replays => Path.Combine(Folder, "data", "Replays");
 
-    public Play(bool mods = false)
+    /// <summary>Config lines (<c>Key = value</c> under their section) are written before the start.</summary>
+    public Play(bool mods = false, params string[] config)
     {
-        Host = new GameHost(Folder, mods) { Output = null };
+        if (config.Length > 0)
+        {
+            var cfg = Path.Combine(Folder, "BepInEx", "config", "lethalreplay.replaymod.cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(cfg));
+            File.WriteAllLines(cfg, config);
+        }
+        // A game process starts the plug-in once; tests start many games in one process, so the
+        // mod detection it caches is started afresh.
+        foreach (var compat in new[] { typeof(LethalReplay.Compat.MirageCompat), typeof(LethalReplay.Compat.MoreCompanyCompat) })
+            compat.GetField("_init", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        Host = new GameHost(Folder, mods) { Output = Environment.GetEnvironmentVariable("PLAY_LOG") != null ? Console.WriteLine : null };
         Host.Start();
     }
 
@@ -38,6 +51,27 @@ public sealed class Play : IDisposable
         var line = Screen().Where(l => l.Split(' ', 5)[4].Contains(label)).ElementAt(nth);
         var p = line.Split(' ').Take(4).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
         Run(FormattableString.Invariant($"click {p[0] + p[2] / 2} {p[1] + p[3] / 2}"));
+    }
+
+    public bool Logged(string text) => Host.Log.Any(l => l.Contains(text));
+
+    public string[] Recordings() =>
+        Directory.Exists(Replays) ? Directory.GetFiles(Replays, "*.lcreplay").OrderBy(f => f).ToArray() : new string[0];
+
+    /// <summary>The newest recording read back, with its info file.</summary>
+    public (ReplayData Data, ReplayMeta Meta) Load()
+    {
+        var path = Recordings().Last();
+        return (ReplayData.Load(path), JsonUtility.FromJson<ReplayMeta>(File.ReadAllText(Path.ChangeExtension(path, ".json"))));
+    }
+
+    /// <summary>Hosts, lets others join, lands on Experimentation and waits until the recording runs.</summary>
+    public void Land(params string[] joining)
+    {
+        Run("host", "wait 0.5");
+        foreach (var name in joining) Run("join " + name);
+        Run("land Exper 1234", "wait 2.5");
+        Assert.True(Logged("Recording started on 41 Experimentation (seed 1234)."));
     }
 
     /// <summary>A replay file written with the plug-in's own format code, with its info file unless json is null.</summary>
