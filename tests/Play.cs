@@ -30,10 +30,11 @@ internal sealed class Play : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(cfg));
             File.WriteAllLines(cfg, config);
         }
-        // A game process starts the plug-in once; tests start many games in one process, so the
-        // mod detection it caches is started afresh.
+        // A game process starts the plug-in once; tests start many games in one process, so what
+        // it keeps for the whole process (mod detection, a viewer session left open) starts afresh.
         foreach (var compat in new[] { typeof(LethalReplay.Compat.MirageCompat), typeof(LethalReplay.Compat.MoreCompanyCompat) })
             compat.GetField("_init", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        ReplayTheater.ViewerSession = false;
         Host = new GameHost(Folder, mods) { Output = Environment.GetEnvironmentVariable("PLAY_LOG") != null ? Console.WriteLine : null };
         Host.Start();
     }
@@ -74,21 +75,51 @@ internal sealed class Play : IDisposable
         Assert.True(Logged("Recording started on 41 Experimentation (seed 1234)."));
     }
 
+    /// <summary>Records a short round with Ann walking and dying, then leaves to the main menu.</summary>
+    public string Record()
+    {
+        Land("Ann");
+        Run("move Ann 5 0 5 0.5", "door 1 open", "wait 0.6", "kill Ann", "wait 0.5", "disconnect", "wait 0.5");
+        return Recordings().Last();
+    }
+
+    public LethalReplay.Playback.ReplayTheater Theater => LethalReplay.Playback.ReplayTheater.Instance;
+
+    /// <summary>Runs frames until the theater is in the state, or fails after the time given.</summary>
+    public void WaitFor(TheaterState state, float seconds = 15f)
+    {
+        for (float t = 0; Theater.State != state; t += 0.25f)
+        {
+            Assert.True(t < seconds, $"still {Theater.State}: {Theater.Status}");
+            Run("wait 0.25");
+        }
+    }
+
+    /// <summary>Opens the browser at the main menu and watches the first replay listed.</summary>
+    public void Watch(TheaterState until = TheaterState.Playing)
+    {
+        Run("press F8");
+        Click("WATCH");
+        WaitFor(until);
+    }
+
     /// <summary>A replay file written with the plug-in's own format code, with its info file unless json is null.</summary>
-    public string AddReplay(string name, string planet, DateTime created, string json = "")
+    public string AddReplay(string name, string planet, DateTime created, string json = "", string interior = "Level1Flow",
+        int seed = 0, Action<BinaryWriter> records = null, bool end = true)
     {
         Directory.CreateDirectory(Replays);
         var path = Path.Combine(Replays, name + ".lcreplay");
         using (var w = new BinaryWriter(new GZipStream(File.Create(path), CompressionLevel.Fastest)))
         {
-            new ReplayHeader { PlanetName = planet, InteriorName = "Level1Flow", CreatedUtcTicks = created.Ticks, RecordedBy = "Host" }.Write(w);
+            new ReplayHeader { PlanetName = planet, InteriorName = interior, Seed = seed, CreatedUtcTicks = created.Ticks, RecordedBy = "Host" }.Write(w);
             w.Write((byte)Rec.Frame); w.Write(65f);
-            w.Write((byte)Rec.End);
+            records?.Invoke(w);
+            if (end) w.Write((byte)Rec.End);
         }
         if (json == "")
             json = JsonUtility.ToJson(new ReplayMeta
             {
-                planet = planet, interior = "Level1Flow", weather = "Rainy", seed = 5, duration = 65f,
+                planet = planet, interior = interior, weather = "Rainy", seed = 5, duration = 65f,
                 createdUtcTicks = created.Ticks, recordedBy = "Host", players = new[] { "Host", "Ann" }, deaths = 2, finished = true,
             }, true);
         if (json != null) File.WriteAllText(Path.ChangeExtension(path, ".json"), json);

@@ -43,7 +43,7 @@ public class RecordingTests
         play.Run("wait 0.5");
         play.Click("STOP RECORDING");
         Assert.True(play.Logged("- stopped manually"));
-        play.Run("press Escape", "press F9", "wait 0.5", "press F9");
+        play.Run("press Escape", "wait 1", "press F9", "wait 0.5", "press F9");
         Assert.Equal(2, play.Recordings().Length);
         Assert.All(play.Recordings(), r => Assert.True(play.Load().Meta.finished));
     }
