@@ -770,10 +770,10 @@ internal sealed class ReplaySession
     {
         if (dir > 0)
         {
-            // The first marker in list order that lies more than 0.5 s after t wins. That margin
-            // lets repeated presses move past the marker just landed on.
+            // The first marker in list order whose seek target lies more than 0.5 s after t wins.
+            // That margin lets repeated presses move past the marker just landed on.
             foreach (var m in Data.Markers)
-                if (m.Time > t + 0.5f) return m.Time - 2f;
+                if (m.Time - 2f > t + 0.5f) return m.Time - 2f;
             return t;
         }
         for (int i = Data.Markers.Count - 1; i >= 0; i--)
