@@ -176,7 +176,7 @@ public sealed class GameHost
                 var line = FormattableString.Invariant($"{path} ({p.x:0.##}, {p.y:0.##}, {p.z:0.##})");
                 foreach (var a in t.GetComponents<AudioSource>())
                     if (a.isPlaying)
-                        line += FormattableString.Invariant($" [{(a.clip != null ? a.clip.name : "-")} peak {a.LastPeak:0.###}]");
+                        line += FormattableString.Invariant($" [{string.Join(" + ", a.PlayingClips.Select(c => c.name).DefaultIfEmpty("-"))} peak {a.LastPeak:0.###}]");
                 lines.Add(line);
             }
             foreach (Transform child in t) Walk(child, path);

@@ -46,10 +46,11 @@ internal sealed class Play : IDisposable
 
     public string[] Screen() => GameHost.Screen().ToArray();
 
-    /// <summary>Clicks the middle of the nth element whose text holds the label.</summary>
+    /// <summary>Clicks the middle of the nth element whose text is the label, else holds it.</summary>
     public void Click(string label, int nth = 0)
     {
-        var line = Screen().Where(l => l.Split(' ', 5)[4].Contains(label)).ElementAt(nth);
+        var texts = Screen().Select(l => (Line: l, Text: l.Split(' ', 5)[4])).ToList();
+        var line = (texts.Any(t => t.Text == label) ? texts.Where(t => t.Text == label) : texts.Where(t => t.Text.Contains(label))).ElementAt(nth).Line;
         var p = line.Split(' ').Take(4).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
         Run(FormattableString.Invariant($"click {p[0] + p[2] / 2} {p[1] + p[3] / 2}"));
     }

@@ -165,7 +165,9 @@ public static class GameActions
     /// <summary>The local player talks into the mic; a remote player's voice arrives at their playback component.</summary>
     public static void Talk(string player, float seconds, bool walkie)
     {
-        var p = Playing(player);
+        // Dead players still talk: they spectate and stay on voice chat.
+        var p = FindPlayer(player) ?? throw new ArgumentException($"No player called '{player}'.");
+        if (!p.isPlayerControlled && !p.isPlayerDead) throw new InvalidOperationException($"{p.playerUsername} is not playing (an empty slot).");
         if (seconds <= 0f) throw new ArgumentException("Talk for some seconds.");
         var som = Round;
         bool local = p == GameNetworkManager.Instance.localPlayerController;

@@ -1,8 +1,10 @@
 // Stand-in for UnityEngine's audio (AudioSource, AudioClip, AudioListener, AudioSettings, the filters and
 // UnityEngine.Audio.AudioMixerGroup); the engine is not available here. No sound is played: each frame the engine
-// mixes every playing source into a 48000 Hz stereo block, runs OnAudioFilterRead over it and keeps its peak.
+// mixes every playing source into a 48000 Hz stereo block, runs OnAudioFilterRead and the high-pass filter over it
+// and keeps its peak.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -88,6 +90,10 @@ namespace UnityEngine
         /// <summary>Stand-in only: the absolute peak of the block this source produced in the last frame (after filters).</summary>
         [field: NoCopy] public float LastPeak { get; private set; }
 
+        /// <summary>Stand-in only: what is heard from this source now, its clip and its one-shots.</summary>
+        public IEnumerable<AudioClip> PlayingClips =>
+            isPlaying ? (_playing && clip != null ? new[] { clip } : new AudioClip[0]).Concat(_shots.Select(s => s.Clip)) : new AudioClip[0];
+
         /// <summary>True while the clip or a one-shot plays (and not paused).</summary>
         public bool isPlaying => !_paused && (_playing || _shots.Count > 0);
 
@@ -148,6 +154,8 @@ namespace UnityEngine
                 if (!Read(_shots[i].Clip, ref _shots[i].Pos, buf, frames, gain * _shots[i].Scale, false)) _shots.RemoveAt(i);
             foreach (var c in _go._components.ToArray())
             {
+                // Built-in filters run in component order with the scripts' OnAudioFilterRead, as in Unity.
+                if (c is AudioHighPassFilter hp && !hp._dead && hp._onEnabled) hp.Filter(buf);
                 if (c is not MonoBehaviour mb || mb._dead || !mb._onEnabled) continue;
                 var m = Engine.MsgsOf(mb.GetType()).OnAudioFilterRead;
                 if (m != null) Engine.Send(mb, m, buf, 2);
@@ -191,7 +199,23 @@ namespace UnityEngine
 
     public class AudioHighPassFilter : Behaviour
     {
+        [NoCopy] readonly float[] _lastIn = new float[2], _lastOut = new float[2];
+
         public float cutoffFrequency { get; set; } = 5000f;
+
+        /// <summary>A one-pole (RC) high-pass over an interleaved stereo block, continuous across blocks.</summary>
+        internal void Filter(float[] buf)
+        {
+            var rc = 1.0 / (2.0 * Math.PI * Math.Max(1f, cutoffFrequency));
+            var a = (float)(rc / (rc + 1.0 / AudioSettings.outputSampleRate));
+            for (var i = 0; i < buf.Length; i++)
+            {
+                var ch = i & 1;
+                var y = a * (_lastOut[ch] + buf[i] - _lastIn[ch]);
+                _lastIn[ch] = buf[i];
+                buf[i] = _lastOut[ch] = y;
+            }
+        }
     }
 
     public class AudioLowPassFilter : Behaviour
