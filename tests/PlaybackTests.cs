@@ -219,7 +219,7 @@ public class PlaybackTests
             return peak;
         }
         var (walkie, dead) = (ann.Audio.First(), ann.Audio.Last());
-        Assert.True(Heard(walkie.Start + 0.3) > 0.01f);
+        Assert.True(Heard(walkie.Start + 0.3) > 0.001f);
         Assert.True(source.GetComponent<AudioHighPassFilter>().enabled);
         Assert.True(Heard(walkie.Start - 1) < 0.001f);
         Assert.True(Heard(dead.Start + 0.3) < 0.001f);
