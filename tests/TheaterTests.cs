@@ -113,6 +113,7 @@ public class TheaterTests
             play.WaitFor(TheaterState.Playing);
             Assert.True(play.Logged("Airhorn(Clone) hidden"));
             Assert.Equal(ReplayTheater.ViewerSaveFile, net.currentSaveFileName);
+            Assert.False(StartOfRound.Instance.overrideRandomSeed);
             var viewerSave = Path.Combine(play.Folder, "data", ReplayTheater.ViewerSaveFile);
             File.WriteAllText(viewerSave, "written during the session");
             var me = Me;
@@ -123,7 +124,8 @@ public class TheaterTests
                 play.Click(leave);
             }
             play.WaitFor(TheaterState.Idle);
-            Assert.True(me == null || (me.enabled && !me.disableMoveInput));
+            // The ship scene is gone with the player in it; what was restored on it before still reads.
+            Assert.True(me.enabled && !me.disableMoveInput && !me.disableLookInput);
             Assert.True(play.Logged("[game] HUD shown"));
             Assert.True(play.Logged("Airhorn(Clone) shown"));
             Assert.False(File.Exists(viewerSave));
