@@ -45,7 +45,7 @@ public class RecordingTests
         Assert.True(play.Logged("- stopped manually"));
         play.Run("press Escape", "wait 1", "press F9", "wait 0.5", "press F9");
         Assert.Equal(2, play.Recordings().Length);
-        Assert.All(play.Recordings(), r => Assert.True(play.Load().Meta.finished));
+        Assert.All(play.Recordings(), r => Assert.Contains("\"finished\": true", File.ReadAllText(Path.ChangeExtension(r, ".json"))));
     }
 
     [Fact]

@@ -70,9 +70,6 @@ namespace Dissonance
             }
         }
 
-        public VoicePlayerState LocalPlayer => _local;
-        public IEnumerable<VoicePlayerState> RemotePlayers => _remote.Values;
-
         public VoicePlayerState FindPlayer(string playerId)
         {
             if (playerId == null) return null;
@@ -88,8 +85,6 @@ namespace Dissonance
             _remote[playerId] = state;
             return state;
         }
-
-        public void RemoveRemotePlayer(string playerId) => _remote.Remove(playerId);
 
         public void SubscribeToRecordedAudio(IMicrophoneSubscriber listener)
         {
@@ -136,11 +131,6 @@ namespace Dissonance.Audio.Playback
     {
         private readonly Queue<float> _pending = new Queue<float>();
 
-        public int PendingSamples
-        {
-            get { lock (_pending) return _pending.Count; }
-        }
-
         /// <summary>Mono voice samples at the output rate, played in order.</summary>
         public void QueueVoice(float[] samples)
         {
@@ -177,7 +167,6 @@ namespace DunGen
     {
         public Graph.DungeonFlow DungeonFlow;
         public int Seed;
-        public bool ShouldRandomizeSeed = true;
         public GameObject Root;
     }
 

@@ -15,7 +15,6 @@ public class EnemyType : ScriptableObject
 public class EnemyAI : MonoBehaviour
 {
     public EnemyType enemyType;
-    public int enemyHP = 3;
     public bool isEnemyDead;
     public bool isOutside;
     public bool inSpecialAnimation;
@@ -103,11 +102,7 @@ public class GrabbableObject : MonoBehaviour
     }
 }
 
-public class VehicleController : MonoBehaviour
-{
-    public PlayerControllerB currentDriver;
-    public bool ignitionStarted;
-}
+public class VehicleController : MonoBehaviour { }
 
 /// <summary>Furniture that keeps its place in the ship: its pose is held at an offset from the ship.</summary>
 public class AutoParentToShip : MonoBehaviour

@@ -100,7 +100,6 @@ public class Turret : MonoBehaviour
 public class ItemDropship : MonoBehaviour
 {
     public Animator shipAnimator;
-    public bool shipLanded;
 }
 
 /// <summary>A spike trap: every few seconds the spikes slam down and go back up.</summary>

@@ -274,7 +274,6 @@ public class IngamePlayerSettings : MonoBehaviour
         public float masterVolume = 1f;
         public bool pushToTalk;
         public Key pushToTalkKey = Key.T;
-        public bool micEnabled = true;
     }
 
     private void Awake()
@@ -310,28 +309,12 @@ public class IngamePlayerSettings : MonoBehaviour
 public class QuickMenuManager : MonoBehaviour
 {
     public bool isMenuOpen;
-
-    public void OpenQuickMenu()
-    {
-        if (isMenuOpen) return;
-        isMenuOpen = true;
-        GameLog.Write("quick menu opened");
-    }
-
-    public void CloseQuickMenu()
-    {
-        if (!isMenuOpen) return;
-        isMenuOpen = false;
-        GameLog.Write("quick menu closed");
-    }
 }
 
 /// <summary>Easy Save 3's file calls: one key=value file per save name under Application.persistentDataPath.</summary>
 public static class ES3
 {
     private static string PathOf(string filePath) => Path.Combine(Application.persistentDataPath, filePath);
-
-    public static bool FileExists(string filePath) => File.Exists(PathOf(filePath));
 
     public static void Save<T>(string key, T value, string filePath)
     {

@@ -30,8 +30,6 @@ namespace Unity.Netcode
         private readonly List<ulong> _clients = new List<ulong>();
         private ulong _nextClientId = 1;
 
-        public IReadOnlyList<ulong> ConnectedClientsIds => _clients;
-
         public class ConnectionApprovalRequest
         {
             public ulong ClientNetworkId;
@@ -135,7 +133,6 @@ namespace Unity.Netcode
 
     public class NetworkObject : MonoBehaviour
     {
-        public ulong NetworkObjectId;
         public bool IsSpawned { get; private set; }
 
         public void Spawn()
@@ -177,23 +174,11 @@ namespace Steamworks
 {
     public enum RoomEnter
     {
-        Success = 1,
-        DoesntExist = 2,
-        NotAllowed = 3,
-        Full = 4,
         Error = 5,
     }
 }
 
 namespace Steamworks.Data
 {
-    public struct Lobby
-    {
-        public ulong Id;
-
-        public Lobby(ulong id)
-        {
-            Id = id;
-        }
-    }
+    public struct Lobby { }
 }

@@ -11,16 +11,6 @@ public enum CauseOfDeath
 {
     Unknown,
     Bludgeoning,
-    Gravity,
-    Blast,
-    Strangulation,
-    Suffocation,
-    Mauling,
-    Gunshots,
-    Crushing,
-    Drowning,
-    Abandoned,
-    Electrocution,
 }
 
 public class DeadBodyInfo : MonoBehaviour
@@ -60,8 +50,6 @@ public class UnlockableSuit : MonoBehaviour
         ChangePlayerCostumeElement(player.lowerTorsoCostumeContainer, suit.lowerTorsoCostumeObject);
         GameLog.Write($"{player.playerUsername} now wears {suit.unlockableName}");
     }
-
-    public void SwitchSuitToThis(PlayerControllerB player) => SwitchSuitForPlayer(player, suitID);
 }
 
 namespace GameNetcodeStuff

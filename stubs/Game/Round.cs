@@ -10,7 +10,6 @@ using DunGen;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 public class StartOfRound : MonoBehaviour
 {
@@ -619,16 +618,6 @@ public class BuyableVehicle
 public class ShipLights : MonoBehaviour
 {
     public bool areLightsOn = true;
-
-    public void SetShipLightsBoolean(bool setLightsOn)
-    {
-        if (areLightsOn == setLightsOn) return;
-        areLightsOn = setLightsOn;
-        foreach (var l in GetComponentsInChildren<Light>(true)) l.enabled = setLightsOn;
-        GameLog.Write(setLightsOn ? "ship lights on" : "ship lights off");
-    }
-
-    public void ToggleShipLights() => SetShipLightsBoolean(!areLightsOn);
 }
 
 public class UnlockablesList : ScriptableObject

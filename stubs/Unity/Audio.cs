@@ -34,7 +34,6 @@ namespace UnityEngine
         }
 
         public int samples => _samples;
-        public int channels => _channels;
         public int frequency => _frequency;
         public float length => _samples / (float)_frequency;
 
@@ -44,14 +43,6 @@ namespace UnityEngine
             if (data == null || _data.Length == 0) return false;
             var start = offsetSamples * _channels;
             for (var i = 0; i < data.Length; i++) _data[Wrap(start + i)] = data[i];
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || _data.Length == 0) return false;
-            var start = offsetSamples * _channels;
-            for (var i = 0; i < data.Length; i++) data[i] = _data[Wrap(start + i)];
             return true;
         }
 
@@ -218,10 +209,7 @@ namespace UnityEngine
         }
     }
 
-    public class AudioLowPassFilter : Behaviour
-    {
-        public float cutoffFrequency { get; set; } = 5007.7f;
-    }
+    public class AudioLowPassFilter : Behaviour { }
 }
 
 namespace UnityEngine.Audio

@@ -66,7 +66,6 @@ public static class Engine
 
     public static void RegisterScene(string name, Action build) => _sceneBuilders[name] = build;
 
-    public static string ActiveScene => Current.Name;
 
     public static void Frame()
     {
@@ -698,7 +697,6 @@ public static class Time
 public static class Application
 {
     public static string persistentDataPath { get; internal set; } = Path.GetFullPath("./data");
-    public static bool isPlaying => true;
     public static void OpenURL(string url) => Engine.Log("[unity] OpenURL " + url);
 }
 
@@ -708,7 +706,7 @@ public static class Screen
     public static int height { get; internal set; } = 1080;
 }
 
-public enum CursorLockMode { None, Locked, Confined }
+public enum CursorLockMode { None, Locked }
 
 public static class Cursor
 {
@@ -719,7 +717,6 @@ public static class Cursor
 /// <summary>Unity's log, printed through Engine.Log in BepInEx's console format.</summary>
 public static class Debug
 {
-    public static void Log(object message) => Engine.Log("[Info   : Unity Log] " + message);
     public static void LogWarning(object message) => Engine.Log("[Warning: Unity Log] " + message);
     public static void LogError(object message) => Engine.Log("[Error  : Unity Log] " + message);
     public static void LogException(Exception exception) => Engine.Log("[Error  : Unity Log] " + exception);
@@ -755,21 +752,10 @@ public static class JsonUtility
             }
     }
 
-    public static string ToJson(object obj) => ToJson(obj, false);
     public static string ToJson(object obj, bool prettyPrint) =>
         obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? _pretty : _compact);
 
     public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
     public static object FromJson(string json, Type type) =>
         string.IsNullOrEmpty(json) ? null : JsonSerializer.Deserialize(json, type, _compact);
-
-    /// <summary>Sets only the fields present in the JSON.</summary>
-    public static void FromJsonOverwrite(string json, object objectToOverwrite)
-    {
-        using var doc = JsonDocument.Parse(json);
-        var info = _compact.GetTypeInfo(objectToOverwrite.GetType());
-        foreach (var prop in doc.RootElement.EnumerateObject())
-            foreach (var p in info.Properties)
-                if (p.Name == prop.Name) p.Set(objectToOverwrite, prop.Value.Deserialize(p.PropertyType, _compact));
-    }
 }

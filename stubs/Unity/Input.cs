@@ -75,7 +75,6 @@ public sealed class Keyboard
     public ButtonControl wKey => this[Key.W];
     public ButtonControl f1Key => this[Key.F1];
     public ButtonControl spaceKey => this[Key.Space];
-    public ButtonControl enterKey => this[Key.Enter];
     public ButtonControl tabKey => this[Key.Tab];
     public ButtonControl escapeKey => this[Key.Escape];
     public ButtonControl homeKey => this[Key.Home];
@@ -115,7 +114,6 @@ public static class InputState
     }
 
     public static void SetLeftButton(bool down) => Set(ref _left, ref _leftPressed, ref _leftReleased, down);
-    public static void SetRightButton(bool down) => Set(ref _right, ref _rightPressed, ref _rightReleased, down);
     public static void SetPointer(Vector2 pixelsBottomLeft) => _pointer = pixelsBottomLeft;
     public static void AddDelta(Vector2 d) => _delta += d;
     public static void AddScroll(Vector2 d) => _scroll += d;

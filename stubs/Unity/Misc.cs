@@ -22,7 +22,6 @@ namespace UnityEngine
     {
         public Type m_Type0, m_Type1, m_Type2;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
     }
 
     public class Camera : Behaviour
@@ -32,19 +31,7 @@ namespace UnityEngine
         public Camera() { All.Add(this); }
 
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public float aspect => Screen.width / (float)Screen.height;
-
-        /// <summary>The first enabled camera tagged MainCamera.</summary>
-        public static Camera main
-        {
-            get
-            {
-                foreach (var c in All) if (!c._dead && c._onEnabled && c._go.CompareTag("MainCamera")) return c;
-                return null;
-            }
-        }
 
         /// <summary>Perspective projection (vertical field of view, screen aspect): x, y in 0..1, z = depth along forward.</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -56,15 +43,14 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot, Directional, Point, Area, Disc }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot, Point }
+    public enum LightShadows { None }
 
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public Color color { get; set; } = Color.white;
         public LightShadows shadows { get; set; }
     }
 
@@ -77,7 +63,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool forceRenderingOff { get; set; }
     }
@@ -112,9 +97,6 @@ namespace UnityEngine
 
         public void SetBool(string name, bool value) => _params[name] = value ? 1f : 0f;
         public bool GetBool(string name) => _params.TryGetValue(name, out var v) && v != 0f;
-        public void SetTrigger(string name) => _params[name] = 1f;
-        public void SetFloat(string name, float value) => _params[name] = value;
-        public float GetFloat(string name) => _params.TryGetValue(name, out var v) ? v : 0f;
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
@@ -122,7 +104,7 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         [NoCopy] bool _playing;
-        bool _playOnAwake = true, _loop = true;
+        bool _playOnAwake = true;
         float _simulationSpeed = 1f;
 
         /// <summary>A handle whose setters write through to the system.</summary>
@@ -131,13 +113,11 @@ namespace UnityEngine
             readonly ParticleSystem _ps;
             internal MainModule(ParticleSystem ps) { _ps = ps; }
             public bool playOnAwake { get => _ps._playOnAwake; set => _ps._playOnAwake = value; }
-            public bool loop { get => _ps._loop; set => _ps._loop = value; }
             public float simulationSpeed { get => _ps._simulationSpeed; set => _ps._simulationSpeed = value; }
         }
 
         public MainModule main => new(this);
         public bool isPlaying => _playing;
-        public bool isStopped => !_playing;
 
         public void Play(bool withChildren = true)
         {
@@ -160,7 +140,7 @@ namespace UnityEngine.Rendering
 {
     public struct ScriptableRenderContext { }
 
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly }
 
     public static class RenderPipelineManager
     {
@@ -178,16 +158,10 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
-
     public static class SceneManager
     {
         /// <summary>Destroys the loaded scene's objects (not DontDestroyOnLoad ones) and builds the named scene;
         /// called inside a frame, the load happens at the end of that frame.</summary>
         public static void LoadScene(string sceneName) => Engine.LoadScene(sceneName);
-        public static Scene GetActiveScene() => new() { name = Engine.ActiveScene };
     }
 }

@@ -3,7 +3,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine;
 
@@ -14,11 +13,10 @@ internal sealed class NoCopyAttribute : Attribute { }
 [Flags]
 public enum HideFlags
 {
-    None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-    DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61,
+    None = 0, DontSave = 52, HideAndDontSave = 61,
 }
 
-public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube }
 
 public class Object
 {
@@ -61,13 +59,10 @@ public class Object
     public static void DontDestroyOnLoad(Object target) => Engine.DontDestroyOnLoad(target);
 
     public static T Instantiate<T>(T original) where T : Object => Engine.Instantiate(original, null, false, false, default, default);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => Engine.Instantiate(original, parent, false, false, default, default);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
         Engine.Instantiate(original, parent, worldPositionStays, false, default, default);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         Engine.Instantiate(original, null, true, true, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        Engine.Instantiate(original, parent, true, true, position, rotation);
 
     public static T FindObjectOfType<T>() where T : Object
     {
@@ -100,7 +95,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => (Transform)_components[0];
-    public GameObject gameObject => this;
     public bool activeSelf => _activeSelf;
     public bool activeInHierarchy
     {
@@ -111,7 +105,6 @@ public sealed class GameObject : Object
             return true;
         }
     }
-    public bool CompareTag(string t) => tag == t;
 
     public void SetActive(bool value)
     {
@@ -261,8 +254,6 @@ public class MonoBehaviour : Behaviour
     [NoCopy] internal int _seq;
 
     public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-    public void StopCoroutine(Coroutine routine) { if (routine != null && routine.Owner == this) routine.Done = true; }
-    public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutines(this, routine);
     public void StopAllCoroutines() => Engine.StopCoroutines(this, null);
 }
 
@@ -288,7 +279,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => _lp; set => _lp = value; }
     public Quaternion localRotation { get => _lr; set => _lr = value.normalized; }
     public Vector3 localScale { get => _ls; set => _ls = value; }
-    public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
 
     public Vector3 position
     {
@@ -300,18 +290,13 @@ public class Transform : Component, IEnumerable
         get => _parent is null ? _lr : _parent.rotation * _lr;
         set => _lr = (_parent is null ? value : Quaternion.Inverse(_parent.rotation) * value).normalized;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => _parent is null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
-    public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
     {
         this.position = position;
         this.rotation = rotation;
     }
-    public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
 
     public Vector3 TransformPoint(Vector3 p)
     {
@@ -323,8 +308,6 @@ public class Transform : Component, IEnumerable
         if (_parent is not null) p = _parent.InverseTransformPoint(p);
         return Div(Quaternion.Inverse(_lr) * (p - _lp), _ls);
     }
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     static Vector3 Div(Vector3 a, Vector3 s) =>
         new(s.x != 0f ? a.x / s.x : 0f, s.y != 0f ? a.y / s.y : 0f, s.z != 0f ? a.z / s.z : 0f);
 
@@ -354,8 +337,6 @@ public class Transform : Component, IEnumerable
         }
         return cur;
     }
-
-    public void SetParent(Transform parent) => SetParent(parent, true);
 
     public void SetParent(Transform parent, bool worldPositionStays)
     {
@@ -393,8 +374,6 @@ public class Transform : Component, IEnumerable
         list.Remove(this);
         list.Insert(Mathf.Clamp(index, 0, list.Count), this);
     }
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
-    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
     internal void CopyLocalFrom(Transform t)
     {
