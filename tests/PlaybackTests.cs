@@ -72,6 +72,22 @@ public class PlaybackTests
         (bool)typeof(TerminalAccessibleObject).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).GetValue(door);
 
     [Fact]
+    public void PuppetsAreBuiltWhenFirstNeededAndKept()
+    {
+        using var play = new Play();
+        var s = Watch(play);
+        var cruiser = s.Data.Entities.Values.Single(e => e.Kind == EntityKind.Vehicle);
+        SeekTo(play, s, 0f);
+        Assert.Null(s.PuppetFor(cruiser));
+        SeekTo(play, s, cruiser.SpawnTime + 0.2f);
+        var puppet = s.PuppetFor(cruiser);
+        Assert.True(puppet.Go.activeInHierarchy);
+        SeekTo(play, s, 0f);
+        Assert.Same(puppet, s.PuppetFor(cruiser));
+        Assert.False(puppet.Go.activeInHierarchy);
+    }
+
+    [Fact]
     public void TransportKeysButtonsTimelineAndMarkers()
     {
         using var play = new Play();
@@ -158,8 +174,13 @@ public class PlaybackTests
         SeekTo(play, s, 2f);
         play.Run("down D", "wait 0.3", "up D", "press K", "press P");
         Assert.Equal((CamMode.Path, 2), (s.Mode, s.PathKeys.Count));
+        var second = s.PathKeys[1].Pos;
         SeekTo(play, s, 0f);
         Assert.True((s.CameraPosition - first).sqrMagnitude < 0.01f);
+        SeekTo(play, s, 2f);
+        Assert.True((s.CameraPosition - second).sqrMagnitude < 0.01f);
+        SeekTo(play, s, 1f);
+        Assert.True((s.CameraPosition - first).sqrMagnitude > 0.01f && (s.CameraPosition - second).sqrMagnitude > 0.01f);
         play.Click("CLEAR");
         Assert.Empty(s.PathKeys);
         play.Run("wait 0.1");
