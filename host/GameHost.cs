@@ -113,7 +113,7 @@ public sealed class GameHost
                 case "bigdoor": GameActions.BigDoor(int.Parse(args[1], CultureInfo.InvariantCulture), OnOff(args[2], "open", "close")); return true;
                 case "power": GameActions.Power(OnOff(args[1], "on", "off")); return true;
                 case "flicker": GameActions.Flicker(); return true;
-                case "sound": GameActions.Sound(args[1], args[2], args.Length > 3 ? args[3] : "oneshot"); return true;
+                case "sound": GameActions.Sound(args[1], args[2], args.Length > 3 ? args[3] : "oneshot", args.Length > 4 ? Float(args, 4) : 1f); return true;
                 case "spawn": GameActions.Spawn(string.Join(" ", args.Skip(1).Take(args.Length - 4)), Vector(args, args.Length - 3)); return true;
                 case "cosmetic": GameActions.Cosmetic(args[1], Rest(args, 2)); return true;
                 case "mimic": GameActions.Mimic(args[1], Float(args, 2)); return true;

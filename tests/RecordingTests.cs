@@ -100,14 +100,18 @@ public class RecordingTests
     {
         using var play = new Play();
         play.Land("Ann");
-        play.Run("sound WindAmbience RecordPlayerMusic stop", "sound Ann BellDing oneshot", "spawn Airhorn 3 0 3", "sound Airhorn AirhornBlast",
+        play.Run("sound WindAmbience RecordPlayerMusic stop", "sound Ann BellDing oneshot", "sound Ann BellDing oneshot 0.5", "spawn Airhorn 3 0 3", "sound Airhorn AirhornBlast",
             "sound WindAmbience RecordPlayerMusic play", "wait 0.5", "sound WindAmbience RecordPlayerMusic stop", "wait 0.2", "press F9");
         var data = play.Load().Data;
         SoundSourceDef Source(SoundEvent e) => data.SoundSources[e.SourceId];
 
-        var bell = data.Sounds.Single(e => e.Clip == "BellDing");
+        var bells = data.Sounds.Where(e => e.Clip == "BellDing").ToList();
+        var bell = bells[0];
         Assert.Equal(SoundAction.OneShot, bell.Action);
         Assert.Equal("Ann", data.Entities[Source(bell).EntityId].NameAt(bell.Time));
+        // The one-shot's volume scale goes into the recorded volume.
+        Assert.True(bell.Volume > 0f);
+        Assert.Equal(bell.Volume * 0.5f, bells[1].Volume, 4);
         var horn = data.Sounds.Single(e => e.Clip == "AirhornBlast");
         Assert.Equal(EntityKind.Item, data.Entities[Source(horn).EntityId].Kind);
 
@@ -120,22 +124,30 @@ public class RecordingTests
     [Fact]
     public void VoicesAreRecordedAtTheConfiguredRate()
     {
-        using var play = new Play(true, "[Recording]", "VoiceSampleRate = 16000");
-        play.Land("Ann");
-        play.Run("spawn Masked 4 0 4", "wait 0.6", "talk Ann 1", "talk Host 1", "mimic Masked 1", "wait 1.5", "press F9");
-        var data = play.Load().Data;
-        foreach (var who in new Func<EntityTimeline, bool>[]
-                 {
-                     e => e.Kind == EntityKind.Player && e.NameAt(1f) == "Ann",
-                     e => e.Kind == EntityKind.Player && e.NameAt(1f) == "Host",
-                     e => e.Kind == EntityKind.Enemy && e.DisplayName.Contains("Masked"),
-                 })
+        foreach (var recordVoice in new[] { true, false })
         {
-            var audio = data.Entities.Values.Single(who).Audio;
-            Assert.NotEmpty(audio);
-            Assert.All(audio, a => Assert.Equal(16000, a.Rate));
-            var seconds = audio.Sum(a => a.Samples.Length) / 16000.0;
-            Assert.InRange(seconds, 0.8, 1.3);
+            using var play = new Play(true, "[Recording]", "VoiceSampleRate = 16000", $"RecordVoice = {recordVoice}");
+            play.Land("Ann");
+            play.Run("spawn Masked 4 0 4", "wait 0.6", "talk Ann 1", "talk Host 1", "mimic Masked 1", "wait 1.5", "press F9");
+            var data = play.Load().Data;
+            // With RecordVoice off only the Mirage voice goes in.
+            foreach (var (who, recorded) in new (Func<EntityTimeline, bool>, bool)[]
+                     {
+                         (e => e.Kind == EntityKind.Player && e.NameAt(1f) == "Ann", recordVoice),
+                         (e => e.Kind == EntityKind.Player && e.NameAt(1f) == "Host", recordVoice),
+                         (e => e.Kind == EntityKind.Enemy && e.DisplayName.Contains("Masked"), true),
+                     })
+            {
+                var audio = data.Entities.Values.Single(who).Audio;
+                if (!recorded)
+                {
+                    Assert.Empty(audio);
+                    continue;
+                }
+                Assert.All(audio, a => Assert.Equal(16000, a.Rate));
+                var seconds = audio.Sum(a => a.Samples.Length) / 16000.0;
+                Assert.InRange(seconds, 0.8, 1.3);
+            }
         }
     }
 

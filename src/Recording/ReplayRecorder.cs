@@ -494,9 +494,9 @@ internal sealed class ReplayRecorder : MonoBehaviour
                     return;
             }
             var name = action != SoundAction.Stop ? clip!.name : null;
-            // Play scales by the per-call volume, e.g. 0.5 × source volume 0.8 gives 0.4. Other
+            // A one-shot scales by the per-call volume, e.g. 0.5 × source volume 0.8 gives 0.4. Other
             // actions record the source volume alone.
-            var volume = action == SoundAction.Play ? volumeScale * src.volume : src.volume;
+            var volume = action == SoundAction.OneShot ? volumeScale * src.volume : src.volume;
             var pitch = src.pitch;
             var loop = src.loop;
 

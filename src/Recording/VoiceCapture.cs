@@ -212,8 +212,8 @@ internal static class VoiceCapture
         static void Postfix(SamplePlaybackComponent __instance, float[] data, int channels)
         {
             // A channel count of zero or less is rejected before the block length is divided by
-            // it.
-            if (!_capturing || data == null || channels <= 0) return;
+            // it. Remote voices go in only with RecordVoice on; capture may run for Mirage alone.
+            if (!_capturing || !Plugin.RecordVoice.Value || data == null || channels <= 0) return;
             if (!_playbackToPlayer.TryGetValue(__instance, out int playerIndex)) return;
 
             // A trailing partial frame is dropped.

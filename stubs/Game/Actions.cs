@@ -220,7 +220,7 @@ public static class GameActions
     public static void Flicker() => Level.FlickerLights(false, false);
 
     /// <summary>An AudioSource on WHO plays the named clip once ("oneshot"), looping ("play"), or stops ("stop").</summary>
-    public static void Sound(string who, string clip, string mode)
+    public static void Sound(string who, string clip, string mode, float scale = 1f)
     {
         mode = string.IsNullOrEmpty(mode) ? "oneshot" : mode.ToLowerInvariant();
         if (mode != "oneshot" && mode != "play" && mode != "stop") throw new ArgumentException("The mode is oneshot, play or stop.");
@@ -231,7 +231,7 @@ public static class GameActions
         var root = Thing(who, HasSource);
         var source = root.GetComponentsInChildren<AudioSource>().FirstOrDefault(a => a.GetComponent<SamplePlaybackComponent>() == null)
             ?? throw new ArgumentException($"{root.name} has no sound source.");
-        if (mode == "oneshot") source.PlayOneShot(c, 1f);
+        if (mode == "oneshot") source.PlayOneShot(c, scale);
         else if (mode == "stop") source.Stop();
         else
         {
