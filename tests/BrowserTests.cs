@@ -41,6 +41,11 @@ public class BrowserTests
         play.Run("press F8");
         play.Click("CLOSE");
         Assert.Contains(play.Screen(), l => l.Contains("> REPLAYS"));
+
+        // A canvas destroyed from outside is built again with fresh elements.
+        UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectsOfType<UnityEngine.Canvas>().Single(c => c.name == "LethalReplay UI").gameObject);
+        play.Run("wait 0.1");
+        Assert.Contains(play.Screen(), l => l.Contains("> REPLAYS"));
     }
 
     [Fact]

@@ -168,6 +168,13 @@ public class PlaybackTests
         play.Click("Ann");
         play.Run("up LeftShift");
         Assert.Equal((CamMode.ThirdPerson, 1), (s.Mode, s.Target));
+        // Dead, Ann has no puppet to orbit: the camera stays where it is.
+        var now = s.Clock.Time;
+        SeekTo(play, s, s.Data.Markers.Single(m => m.Text.StartsWith("Ann died")).Time + 0.5f);
+        var orbit = s.CameraPosition;
+        play.Run("wait 0.3");
+        Assert.True((s.CameraPosition - orbit).sqrMagnitude < 0.01f);
+        SeekTo(play, s, now);
 
         play.Run("press F", "press K");
         var first = s.CameraPosition;
@@ -291,7 +298,12 @@ public class PlaybackTests
         MoreCompany.MainClass.newPlayerCount = 7;
         var s = Watch(play, "cosmetic Ann hat");
         Assert.Equal(32, MoreCompany.MainClass.newPlayerCount);
+        SeekTo(play, s, Ann(s).Cosmetics.T[0] - 0.1f);
+        play.Run("press Tab", "press Tab");
         SeekTo(play, s, Ann(s).Cosmetics.T[0] + 0.1f);
         Assert.Contains(s.PuppetFor(Ann(s)).Go.GetComponentsInChildren<MoreCompany.Cosmetics.CosmeticInstance>(), c => c.cosmeticId == "hat");
+        // Cosmetics put on in first person leave the body visible once the view goes back to free.
+        play.Run("press F", "wait 0.1");
+        Assert.DoesNotContain(s.PuppetFor(Ann(s)).Go.GetComponentsInChildren<Renderer>(true), r => r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly);
     }
 }

@@ -304,9 +304,9 @@ internal sealed class Puppet
                 // again.
                 if (_firstPerson)
                 {
-                    // Clearing the flag stops SetFirstPerson from returning early, so it
+                    // Leaving first person restores the saved modes, so entering it again
                     // re-collects renderers including the new cosmetics.
-                    _firstPerson = false;
+                    SetFirstPerson(false);
                     SetFirstPerson(true);
                 }
             }

@@ -599,9 +599,10 @@ internal sealed class ReplaySession
                 // Orbit the player: built from the user's pitch/yaw rather than the
                 // recorded rotation, so the camera stays where the user wants it.
                 var puppet = PuppetFor(track);
-                // The orbit centre is 1.4 units above the puppet.
+                // The orbit centre is 1.4 units above the puppet; without one it stays the
+                // point the camera orbits now.
                 Vector3 target = puppet != null && puppet.Go.activeInHierarchy
-                    ? puppet.Position + Vector3.up * 1.4f : _camPos;
+                    ? puppet.Position + Vector3.up * 1.4f : _camPos + _camRot * Vector3.forward * OrbitDistance;
                 _camRot = Quaternion.Euler(_pitch, _yaw, 0);
                 _camPos = target - _camRot * Vector3.forward * OrbitDistance;
                 break;

@@ -465,7 +465,7 @@ namespace LethalReplay.Playback
             // The player is kept frozen while waiting; Landing gets 120 s from the lever pull.
             if (!_levelReady || Time.unscaledTime < _readyAt)
             {
-                if (Time.unscaledTime - _stateSince > 120f) Fail("Landing timed out.");
+                if (Time.unscaledTime - _stateSince > 120f) { Fail("Landing timed out."); return; }
                 FreezeLocalPlayer(true);
                 return;
             }

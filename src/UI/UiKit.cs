@@ -103,6 +103,8 @@ internal sealed class UiKit
     private void EnsureCanvas(Transform parent)
     {
         if (_canvasGo != null) return;
+        // Elements pooled under a canvas destroyed from outside went with it.
+        _pool.Clear();
         _canvasGo = new GameObject("LethalReplay UI");
         _canvasGo.transform.SetParent(parent, false);
         var canvas = _canvasGo.AddComponent<Canvas>();
@@ -116,8 +118,9 @@ internal sealed class UiKit
         scaler.matchWidthOrHeight = 1f;
         _canvasGo.AddComponent<GraphicRaycaster>();
         _root = _canvasGo.transform as RectTransform;
-        _solid = MakeSprite(false);
-        _frame = MakeSprite(true);
+        // The sprites outlive the canvas (HideAndDontSave), so a rebuilt canvas reuses them.
+        if (_solid == null) _solid = MakeSprite(false);
+        if (_frame == null) _frame = MakeSprite(true);
     }
 
     private static Sprite MakeSprite(bool frame)
