@@ -422,17 +422,17 @@ internal sealed class Puppet
         // Non-player voices go silent while their body is absent; dead
         // players only when dead voices are turned off. Living players carry
         // their walkie flag along.
-        bool hiddenSat = !present && E.Kind != EntityKind.Player;
-        bool walkieLocal = false;
+        bool muted = !present && E.Kind != EntityKind.Player;
+        bool walkie = false;
         if (E.Kind == EntityKind.Player && E.Meta.Sample(t, out var m))
         {
-            if (m.Dead && !Plugin.HearDeadPlayers.Value) hiddenSat = true;
+            if (m.Dead && !Plugin.HearDeadPlayers.Value) muted = true;
             // The walkie flag applies only to a living player.
-            walkieLocal = m.Walkie && !m.Dead;
+            walkie = m.Walkie && !m.Dead;
         }
 
         // A paused replay and a hidden voice both pass false for playing.
-        _audio.Sync(clock.Time, clock.Speed, clock.Playing && !hiddenSat, Plugin.VoiceVolume.Value, walkieLocal);
+        _audio.Sync(clock.Time, clock.Speed, clock.Playing && !muted, Plugin.VoiceVolume.Value, walkie);
     }
 
     public void Destroy()

@@ -231,9 +231,9 @@ namespace LethalReplay.Playback
                             if (v != null && v.vehiclePrefab != null && Hierarchy.CleanName(v.vehiclePrefab.name) == e.PrefabKey) return v.vehiclePrefab;
                     break;
                 case EntityKind.Ship:
-                    var som = StartOfRound.Instance;
+                    var round = StartOfRound.Instance;
                     // This is the live ship in the scene, not a prefab.
-                    if (som != null && som.shipAnimator != null) return som.shipAnimator.gameObject;
+                    if (round != null && round.shipAnimator != null) return round.shipAnimator.gameObject;
                     break;
                 case EntityKind.Furniture:
                     return FindFurniture(e.PrefabKey);
@@ -252,17 +252,17 @@ namespace LethalReplay.Playback
         /// </summary>
         private static GameObject FindFurniture(string key)
         {
-            var som = StartOfRound.Instance;
-            if (som == null) return null;
+            var round = StartOfRound.Instance;
+            if (round == null) return null;
 
-            if (key == "suit") return som.suitPrefab;
+            if (key == "suit") return round.suitPrefab;
 
             // Only the first unlockable with this name is considered, and its list index is what
             // PlaceableShipObject.unlockableID is compared against.
             if (key.StartsWith("unlockable:"))
             {
                 string name = key.Substring("unlockable:".Length);
-                var all = som.unlockablesList.unlockables;
+                var all = round.unlockablesList.unlockables;
                 for (int i = 0; i < all.Count; i++)
                 {
                     var u = all[i];
@@ -294,8 +294,8 @@ namespace LethalReplay.Playback
         private static bool EnsurePlayerTemplate()
         {
             if (_playerTemplate != null) return true;
-            var som = StartOfRound.Instance;
-            if (som == null) return false;
+            var round = StartOfRound.Instance;
+            if (round == null) return false;
 
             PlayerControllerB template = null;
             // P reads template at call time, so it is only used after template is assigned. Paths
@@ -304,7 +304,7 @@ namespace LethalReplay.Playback
 
             // Prefer another player over the local one.
             var local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-            foreach (var p in som.allPlayerScripts)
+            foreach (var p in round.allPlayerScripts)
                 if (p != null && p != local && p.thisPlayerModel != null) { template = p; break; }
             if (template == null) template = local;
             if (template == null) return false;

@@ -35,25 +35,25 @@ namespace LethalReplay.Playback
         private int _segIndex;
 
         // A looping carrier clip of ones; OnAudioFilterRead scales it by the recorded samples.
-        private static AudioClip _dummy;
+        private static AudioClip _carrier;
 
         public void Init(List<AudioSegment> segments)
         {
             _segments = segments.ToArray();
             _outRate = AudioSettings.outputSampleRate;
 
-            if (_dummy == null)
+            if (_carrier == null)
             {
                 // The carrier is shared by all sources and is created at the first caller's output
                 // rate. It is all ones, so scaling it by v outputs exactly v.
-                _dummy = AudioClip.Create("LethalReplayCarrier", 4096, 1, _outRate, false);
+                _carrier = AudioClip.Create("LethalReplayCarrier", 4096, 1, _outRate, false);
                 float[] ones = new float[4096];
                 for (int i = 0; i < ones.Length; i++) ones[i] = 1f;
-                _dummy.SetData(ones, 0);
+                _carrier.SetData(ones, 0);
             }
 
             _source = GetComponent<AudioSource>() ?? gameObject.AddComponent<AudioSource>();
-            _source.clip = _dummy;
+            _source.clip = _carrier;
             _source.loop = true;
             // Starts the carrier whenever the puppet is activated.
             _source.playOnAwake = true;

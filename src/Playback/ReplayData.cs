@@ -169,15 +169,15 @@ namespace LethalReplay.Playback
                         case Rec.Material:
                         {
                             int id = r.ReadInt32();
-                            int mat = r.ReadUInt16();
-                            string layer = r.ReadString();
+                            int renderer = r.ReadUInt16();
+                            string suit = r.ReadString();
                             if (Entities.TryGetValue(id, out var tl))
                             {
-                                if (!tl.Materials.TryGetValue(mat, out var track))
+                                if (!tl.Materials.TryGetValue(renderer, out var track))
                                 {
-                                    tl.Materials[mat] = track = new StepTrack<string>();
+                                    tl.Materials[renderer] = track = new StepTrack<string>();
                                 }
-                                track.Add(now, layer);
+                                track.Add(now, suit);
                             }
                             break;
                         }

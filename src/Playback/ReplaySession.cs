@@ -102,7 +102,7 @@ internal sealed class ReplaySession
         {
             // Big doors are driven separately (below), and triggers inside the
             // ship are skipped.
-            if (t.TryGetComponent(out TerminalAccessibleObject tado) && tado.isBigDoor) continue;
+            if (t.TryGetComponent(out TerminalAccessibleObject bigDoor) && bigDoor.isBigDoor) continue;
             // Triggers parented to the real ship are left out.
             if (_realShip != null && t.transform.IsChildOf(_realShip)) continue;
             long k = IO.PositionKey(t.transform.position);

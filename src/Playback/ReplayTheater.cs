@@ -364,11 +364,11 @@ namespace LethalReplay.Playback
 
         private void UpdateBooting()
         {
-            StartOfRound som = StartOfRound.Instance;
+            StartOfRound round = StartOfRound.Instance;
             PlayerControllerB me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             // The ship must be fully loaded with at least the local player, and not mid-route.
-            bool ready = som != null && me != null && som.inShipPhase && !som.travellingToNewLevel
-                         && som.fullyLoadedPlayers.Count >= 1;
+            bool ready = round != null && me != null && round.inShipPhase && !round.travellingToNewLevel
+                         && round.fullyLoadedPlayers.Count >= 1;
 
             // Stays at least 2 s in Booting even once ready; after 90 s without readiness the
             // replay fails.
@@ -389,10 +389,10 @@ namespace LethalReplay.Playback
 
             // Only routes when the ship is elsewhere; either way Traveling goes on to pull the
             // lever. The credits are passed through unchanged, or 0 with no terminal.
-            if (som.currentLevelID != _targetLevel)
+            if (round.currentLevelID != _targetLevel)
             {
                 Terminal terminal = FindObjectOfType<Terminal>();
-                som.ChangeLevelServerRpc(_targetLevel, terminal != null ? terminal.groupCredits : 0);
+                round.ChangeLevelServerRpc(_targetLevel, terminal != null ? terminal.groupCredits : 0);
                 SetState(TheaterState.Traveling, "Flying to " + _data.Header.PlanetName + "...");
             }
             else
@@ -410,9 +410,9 @@ namespace LethalReplay.Playback
 
         private void UpdateTraveling()
         {
-            StartOfRound som = StartOfRound.Instance;
+            StartOfRound round = StartOfRound.Instance;
             // Waits for arrival on the target moon; routing gets 60 s from entering Traveling.
-            if (som.travellingToNewLevel || som.currentLevelID != _targetLevel)
+            if (round.travellingToNewLevel || round.currentLevelID != _targetLevel)
             {
                 if (Time.unscaledTime - _stateSince > 60f) Fail("Routing timed out.");
                 return;
@@ -424,14 +424,14 @@ namespace LethalReplay.Playback
             if (Time.unscaledTime - _stateSince < 1f) return;
 
             // Pin weather and dungeon seed while the dungeon generates, and remember how to restore them.
-            SelectableLevel level = som.levels[_targetLevel];
+            SelectableLevel level = round.levels[_targetLevel];
             // Values below -1 leave the level's current weather in place.
             if (_data.Header.Weather >= -1) level.currentWeather = (LevelWeatherType)_data.Header.Weather;
 
-            _prevOverrideSeed = som.overrideRandomSeed;
-            _prevSeedNumber = som.overrideSeedNumber;
-            som.overrideRandomSeed = true;
-            som.overrideSeedNumber = _data.Header.Seed;
+            _prevOverrideSeed = round.overrideRandomSeed;
+            _prevSeedNumber = round.overrideSeedNumber;
+            round.overrideRandomSeed = true;
+            round.overrideSeedNumber = _data.Header.Seed;
 
             _levelReady = false;
             StartMatchLever lever = FindObjectOfType<StartMatchLever>();
@@ -460,7 +460,7 @@ namespace LethalReplay.Playback
 
         private void UpdateLanding()
         {
-            StartOfRound som = StartOfRound.Instance;
+            StartOfRound round = StartOfRound.Instance;
 
             // The player is kept frozen while waiting; Landing gets 120 s from the lever pull.
             if (!_levelReady || Time.unscaledTime < _readyAt)
@@ -471,8 +471,8 @@ namespace LethalReplay.Playback
             }
 
             // generation is done; let the world go back to normal
-            som.overrideRandomSeed = _prevOverrideSeed;
-            som.overrideSeedNumber = _prevSeedNumber;
+            round.overrideRandomSeed = _prevOverrideSeed;
+            round.overrideSeedNumber = _prevSeedNumber;
 
             string generatedInterior = "";
             try
@@ -503,7 +503,7 @@ namespace LethalReplay.Playback
             // priority.
             if (Session.MatchedDoors == 0 && _data.Triggers.Count > 0 && string.IsNullOrEmpty(Warning))
                 Warning = "No doors matched the recording - the interior may differ.";
-            if (som.speakerAudioSource != null) som.speakerAudioSource.Stop();
+            if (round.speakerAudioSource != null) round.speakerAudioSource.Stop();
             AudioListener.volume = MasterVolume;
             SetState(TheaterState.Playing, "Watching " + System.IO.Path.GetFileName(_data.FilePath));
         }
@@ -689,15 +689,15 @@ namespace LethalReplay.Playback
                 catch (Exception e) { Plugin.Log.LogWarning("Error closing replay: " + e.Message); }
                 Session = null;
 
-                StartOfRound som = StartOfRound.Instance;
-                if (som != null)
+                StartOfRound round = StartOfRound.Instance;
+                if (round != null)
                 {
                     // The seed is only overridden from the end of Traveling through the end of
                     // Landing.
                     if (State == TheaterState.Landing || State == TheaterState.Traveling)
                     {
-                        som.overrideRandomSeed = _prevOverrideSeed;
-                        som.overrideSeedNumber = _prevSeedNumber;
+                        round.overrideRandomSeed = _prevOverrideSeed;
+                        round.overrideSeedNumber = _prevSeedNumber;
                     }
                 }
 

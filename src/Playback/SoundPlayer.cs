@@ -82,7 +82,7 @@ internal sealed class SoundPlayer
         return _mixers.TryGetValue(name, out var g) ? g : null;
     }
 
-    /// <summary>The source to play back a sound on: a borrowed original, a dummy's
+    /// <summary>The source to play back a sound on: a borrowed original, a puppet's
     /// tracked source, or one synthesised on the nearest preserved part.</summary>
     private AudioSource SourceFor(int id)
     {
@@ -116,16 +116,14 @@ internal sealed class SoundPlayer
             if (!host.gameObject.activeInHierarchy) host = puppet.Go.transform;
             if (!host.gameObject.activeInHierarchy) return null;
             // Voices and sounds on players are always fully 3D, whatever blend was recorded.
-            var s2 = Create(def, host, Vector3.zero, force3D: puppet.E.Kind == EntityKind.Player);
-            _sources[id] = s2;
-            return s2;
+            var onPuppet = Create(def, host, Vector3.zero, force3D: puppet.E.Kind == EntityKind.Player);
+            _sources[id] = onPuppet;
+            return onPuppet;
         }
         if (def.EntityId >= 0) return null;   // tracked, but not alive at this moment
-        {
-            var s2 = Create(def, _root, def.Position, false);
-            _sources[id] = s2;
-            return s2;
-        }
+        var freeStanding = Create(def, _root, def.Position, false);
+        _sources[id] = freeStanding;
+        return freeStanding;
     }
 
     private AudioSource Create(SoundSourceDef def, Transform parent, Vector3 worldPos, bool force3D)

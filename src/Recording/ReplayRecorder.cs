@@ -588,7 +588,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
         var round = StartOfRound.Instance;
         var tod = TimeOfDay.Instance;
         var ship = round.shipAnimator != null ? round.shipAnimator.transform : round.elevatorTransform;
-        bool open = round.shipDoorsAnimator != null && round.shipDoorsAnimator.GetBool("Closed");
+        bool closed = round.shipDoorsAnimator != null && round.shipDoorsAnimator.GetBool("Closed");
         bool lights = round.shipRoomLights != null && round.shipRoomLights.areLightsOn;
         float time = tod != null ? tod.globalTime : 0f;
         float norm = tod != null ? tod.normalizedTimeOfDay : 0f;
@@ -598,7 +598,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
         // The world record is written only when this rounded text changes: time to 0.01, position
         // to 0.001, rotation to 0.0001. The first tick always writes, because _lastWorld starts
         // null.
-        var signature = $"{time:F2}|{pos.x:F3},{pos.y:F3},{pos.z:F3}|{rot.x:F4},{rot.y:F4},{rot.z:F4},{rot.w:F4}|{open}|{lights}";
+        var signature = $"{time:F2}|{pos.x:F3},{pos.y:F3},{pos.z:F3}|{rot.x:F4},{rot.y:F4},{rot.z:F4},{rot.w:F4}|{closed}|{lights}";
         if (signature == _lastWorld)
             return;
         _lastWorld = signature;
@@ -608,7 +608,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
         w.Write(norm);
         IO.Write(w, pos);
         IO.Write(w, rot);
-        w.Write(open);
+        w.Write(closed);
         w.Write(lights);
     }
 
@@ -619,7 +619,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
             // Door discovery runs every 10 s and only appends new doors. Known entries stay, and
             // destroyed ones are skipped below.
             _nextDoorRefresh = t + 10f;
-            var shipTransforms = new HashSet<AnimatedObjectTrigger>(_triggers.Select(x => x.Trigger));
+            var knownTriggers = new HashSet<AnimatedObjectTrigger>(_triggers.Select(x => x.Trigger));
             var shipRoot = StartOfRound.Instance.shipAnimator != null ? StartOfRound.Instance.shipAnimator.transform : null;
             foreach (var trigger in Object.FindObjectsOfType<AnimatedObjectTrigger>())
             {
@@ -627,7 +627,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
                 // list.
                 if (shipRoot != null && trigger.transform.IsChildOf(shipRoot))
                     continue;
-                if (shipTransforms.Contains(trigger))
+                if (knownTriggers.Contains(trigger))
                     continue;
                 if (trigger.TryGetComponent<TerminalAccessibleObject>(out var big) && big.isBigDoor)
                     continue;

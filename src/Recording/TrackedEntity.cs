@@ -451,7 +451,7 @@ namespace LethalReplay.Recording
             if (!(Source is PlayerControllerB p)) return;
             string suit = Compat.Suits.NameForSuitId(p.currentSuitID) ?? "";
             // set while the player talks into a held walkie-talkie.
-            bool spec = p.holdingWalkieTalkie && p.speakingToWalkieTalkie;
+            bool onWalkie = p.holdingWalkieTalkie && p.speakingToWalkieTalkie;
 
             // Bits: 1 controlled, 2 dead, 4 inside factory, 8 talking on walkie-talkie, 16 in ship
             // room.
@@ -459,7 +459,7 @@ namespace LethalReplay.Recording
             if (p.isPlayerControlled) flags |= 1;
             if (p.isPlayerDead) flags |= 2;
             if (p.isInsideFactory) flags |= 4;
-            if (spec) flags |= 8;
+            if (onWalkie) flags |= 8;
             if (p.isInHangarShipRoom) flags |= 16;
             // Clamped so the byte cast cannot wrap. For example, 300 is written as 255 and -5 as
             // 0.

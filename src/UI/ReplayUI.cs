@@ -675,8 +675,8 @@ namespace LethalReplay.UI
                 if (_ui.Button(Next(rw), label, size: 19f, selected: chosen))
                 {
                     // Shift-click follows in third person, a plain click in first person.
-                    bool keyboard = Keyboard.current != null && Keyboard.current.shiftKey.isPressed;
-                    s.FollowPlayer(i, firstPerson: !keyboard);
+                    bool shift = Keyboard.current != null && Keyboard.current.shiftKey.isPressed;
+                    s.FollowPlayer(i, firstPerson: !shift);
                 }
             }
 
