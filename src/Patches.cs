@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.Reflection;
 using GameNetcodeStuff;
 using HarmonyLib;
@@ -110,7 +111,7 @@ static class Patches
     static class NoSavingPatch
     {
         // A viewer session never saves, and skips the landing events.
-        static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+        static IEnumerable<MethodBase> TargetMethods()
         {
             foreach (string m in new[] { "SaveGame", "SaveGameValues", "SaveItemsInShip",
                                          "SaveLocalPlayerValues", "ResetSavedGameValues",
@@ -161,7 +162,7 @@ static class Patches
     [HarmonyPatch]
     static class NoSpawnsPatch
     {
-        static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+        static IEnumerable<MethodBase> TargetMethods()
         {
             string[] names =
             {
@@ -226,7 +227,7 @@ static class Patches
     [HarmonyPatch]
     static class NoHoldInteractPatch
     {
-        static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+        static IEnumerable<MethodBase> TargetMethods()
         {
             foreach (string name in new[] { "ClickHoldInteraction", "SetHoverTipAndCurrentInteractTrigger" })
             {
@@ -252,7 +253,7 @@ static class Patches
     [HarmonyPatch]
     static class NoPlayerInputPatch
     {
-        static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+        static IEnumerable<MethodBase> TargetMethods()
         {
             // DeclaredOnly keeps inherited methods out, so only the player controller's own
             // handlers are patched.

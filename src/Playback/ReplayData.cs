@@ -69,7 +69,7 @@ namespace LethalReplay.Playback
                     // instead of an exception.
                     int b = r.BaseStream.ReadByte();
                     if (b < 0) { Truncated = true; break; }
-                    var rec = (Rec)(byte)b;
+                    var rec = (Rec)b;
                     switch (rec)
                     {
                         case Rec.End:

@@ -172,7 +172,7 @@ namespace LethalReplay.Playback
             if (!ignoreBusy && Instance != null && Instance.Busy) { reason = "A replay is already open."; return false; }
 
             bool inGame = StartOfRound.Instance != null
-                          || (Unity.Netcode.NetworkManager.Singleton != null && Unity.Netcode.NetworkManager.Singleton.IsListening);
+                          || (NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening);
             if (inGame) { reason = "Leave your game: replays are watched from the main menu."; return false; }
 
             MenuManager menu = FindObjectOfType<MenuManager>();

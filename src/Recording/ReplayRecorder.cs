@@ -359,7 +359,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
                 e.CapturePlayer(w);
                 var p = (PlayerControllerB)e.Source;
                 // Counts a death only on the alive-to-dead transition.
-                if ((p.isPlayerDead) && !e.WasDead)
+                if (p.isPlayerDead && !e.WasDead)
                 {
                     _deaths++;
                     w.Write((byte)Rec.Marker); w.Write($"{p.playerUsername} died ({p.causeOfDeath})");
@@ -454,10 +454,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
             Track(ship, id => TrackedEntity.CreateShip(id, ship));
 
         foreach (var prop in SceneProps.FindAll())
-        {
-            var p = prop;
-            Track(p.Source, id => TrackedEntity.CreateScene(id, p.Source, p.Root, IO.PositionKey(p.Source.transform.position)));
-        }
+            Track(prop.Source, id => TrackedEntity.CreateScene(id, prop.Source, prop.Root, IO.PositionKey(prop.Source.transform.position)));
     }
 
     public void OnPower(bool on)

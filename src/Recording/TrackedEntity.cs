@@ -18,8 +18,8 @@ namespace LethalReplay.Recording
 
         public int Id;
         public EntityKind Kind;
-        public UnityEngine.Component Source;
-        public UnityEngine.Transform Root;
+        public Component Source;
+        public Transform Root;
         public string PrefabKey = "";
         public string DisplayName = "";
         public int PlayerIndex = -1;
@@ -183,7 +183,7 @@ namespace LethalReplay.Recording
 
         public bool OwnsTransform(Transform t) => _transformSet != null && _transformSet.Contains(t);
 
-        private System.Collections.Generic.HashSet<Transform> _transformSet;
+        private HashSet<Transform> _transformSet;
 
         public static Transform PlayerModelRoot(PlayerControllerB p)
         {
@@ -221,32 +221,30 @@ namespace LethalReplay.Recording
         private void Finish(List<Transform> list, Transform componentRoot, Func<Light, bool> lightFilter)
         {
             _transforms = list.ToArray();
-            _transformSet = new System.Collections.Generic.HashSet<Transform>(_transforms);
+            _transformSet = new HashSet<Transform>(_transforms);
             _paths = new string[_transforms.Length];
             for (int i = 0; i < _transforms.Length; i++)
                 _paths[i] = Hierarchy.PathOf(Root, _transforms[i]) ?? "";
-
-            var transformSet = new HashSet<Transform>(_transforms);
 
             var rendererList = new List<Renderer>();
             // Components are kept only when their transform is in the collected list. This drops
             // those under foreign entities or past the cap. Inactive objects are included.
             foreach (var r in componentRoot.GetComponentsInChildren<Renderer>(true))
-                if (transformSet.Contains(r.transform)) rendererList.Add(r);
+                if (_transformSet.Contains(r.transform)) rendererList.Add(r);
             _renderers = rendererList.ToArray();
             _rendererPaths = Array.ConvertAll(_renderers,
                 r => Hierarchy.PathOf(Root, r.transform) ?? "");
 
             var lightList = new List<Light>();
             foreach (var l in componentRoot.GetComponentsInChildren<Light>(true))
-                if (transformSet.Contains(l.transform) && (lightFilter == null || lightFilter(l))) lightList.Add(l);
+                if (_transformSet.Contains(l.transform) && (lightFilter == null || lightFilter(l))) lightList.Add(l);
             _lights = lightList.ToArray();
             _lightPaths = Array.ConvertAll(_lights,
                 l => Hierarchy.PathOf(Root, l.transform) ?? "");
 
             var particleList = new List<ParticleSystem>();
             foreach (var ps in componentRoot.GetComponentsInChildren<ParticleSystem>(true))
-                if (transformSet.Contains(ps.transform)) particleList.Add(ps);
+                if (_transformSet.Contains(ps.transform)) particleList.Add(ps);
             _particles = particleList.ToArray();
             _particlePaths = Array.ConvertAll(_particles,
                 ps => Hierarchy.PathOf(Root, ps.transform) ?? "");

@@ -237,7 +237,7 @@ internal static class VoiceCapture
             // Backdate to the block's start.
             int rate = OutputSampleRate;
             // For example, 1024 frames at 48000 Hz date the clip about 21.3 ms before now.
-            var clip = new RawAudio
+            Queue.Enqueue(new RawAudio
             {
                 EntityId = -1,
                 PlayerIndex = playerIndex,
@@ -245,9 +245,7 @@ internal static class VoiceCapture
                 Time = AudioClock.Now - (double)frames / rate,
                 Rate = rate,
                 Samples = samples,
-            };
-
-            Queue.Enqueue(clip);
+            });
         }
     }
 

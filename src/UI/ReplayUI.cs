@@ -719,7 +719,7 @@ namespace LethalReplay.UI
                 string[,] rows =
                 {
                     { "MOUSE", "look" },
-                    { Plugin.CursorKey.Value.ToString() + " / ESC", "show cursor" },
+                    { Plugin.CursorKey.Value + " / ESC", "show cursor" },
                     { "W A S D  /  E Q", "move  /  up, down" },
                     { "SHIFT / CTRL", "fast / slow" },
                     { "WHEEL", "zoom (3rd person: distance)" },
