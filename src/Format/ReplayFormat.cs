@@ -19,7 +19,7 @@ internal sealed class ReplayHeader
     /// This is both the version written and the highest one Read accepts.
     /// </summary>
     public int Version = 3;
-    public string ModVersion = "0.4.4";
+    public string ModVersion = Plugin.Version;
     /// <summary>
     /// Strings default to "" because BinaryWriter.Write(string) throws on null.
     /// </summary>

@@ -742,7 +742,7 @@ internal sealed class ReplayRecorder : MonoBehaviour
             float b = src[Math.Min(i0 + 1, src.Length - 1)];
             float v = a + (b - a) * frac;
             // Scales to 16-bit PCM. Input beyond ±1 is clipped to -32768..32767.
-            dst[i] = (short)Mathf.Clamp(Mathf.RoundToInt(v * 32767f), -32768, 32767);
+            dst[i] = (short)Mathf.Clamp(Mathf.RoundToInt(v * short.MaxValue), short.MinValue, short.MaxValue);
         }
         return dst;
     }

@@ -752,7 +752,7 @@ namespace LethalReplay.UI
             var cam = s.Camera;
             // Converts screen pixels to the 1080-high UI space. On a 1440-pixel screen the factor
             // is 1.333, so the centre of a 2560-wide screen maps to 960.
-            float ui = Screen.height / 1080f;
+            float ui = Screen.height / UiKit.RefHeight;
             foreach (var timeline in s.Data.Players)
             {
                 // The player being watched in first person gets no tag over their own head.
