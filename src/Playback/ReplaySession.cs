@@ -552,7 +552,7 @@ internal sealed class ReplaySession
         }
 
         float t = Clock.Time;
-        var track = Target >= 0 && Target < Data.Players.Count ? Data.Players[Target] : null;
+        var followed = Target >= 0 && Target < Data.Players.Count ? Data.Players[Target] : null;
         Puppet firstPerson = null;
 
         switch (Mode)
@@ -585,12 +585,12 @@ internal sealed class ReplaySession
             case CamMode.FirstPerson:
             {
                 // If the player is absent or unsampled, the camera stays where it was.
-                if (track != null && track.PresentAt(t) &&
-                    track.CamPos.Sample(t, out var pos) && track.CamRot.Sample(t, out var rot))
+                if (followed != null && followed.PresentAt(t) &&
+                    followed.CamPos.Sample(t, out var pos) && followed.CamRot.Sample(t, out var rot))
                 {
                     _camPos = pos;
                     _camRot = rot;
-                    firstPerson = PuppetFor(track);
+                    firstPerson = PuppetFor(followed);
                 }
                 break;
             }
@@ -598,7 +598,7 @@ internal sealed class ReplaySession
             {
                 // Orbit the player: built from the user's pitch/yaw rather than the
                 // recorded rotation, so the camera stays where the user wants it.
-                var puppet = PuppetFor(track);
+                var puppet = PuppetFor(followed);
                 // The orbit centre is 1.4 units above the puppet; without one it stays the
                 // point the camera orbits now.
                 Vector3 target = puppet != null && puppet.Go.activeInHierarchy

@@ -684,8 +684,8 @@ namespace LethalReplay.UI
             bool names = _ui.Toggle(new Rect(toggleX, row3 + 4f, 120f, 32f), Plugin.ShowNames.Value, "NAMES", 19f);
             // The setting is written only when it changes, not every frame.
             if (names != Plugin.ShowNames.Value) Plugin.ShowNames.Value = names;
-            bool dead = _ui.Toggle(new Rect(toggleX + 130f, row3 + 4f, 190f, 32f), Plugin.HearDeadPlayers.Value, "HEAR THE DEAD", 19f);
-            if (dead != Plugin.HearDeadPlayers.Value) Plugin.HearDeadPlayers.Value = dead;
+            bool hearDead = _ui.Toggle(new Rect(toggleX + 130f, row3 + 4f, 190f, 32f), Plugin.HearDeadPlayers.Value, "HEAR THE DEAD", 19f);
+            if (hearDead != Plugin.HearDeadPlayers.Value) Plugin.HearDeadPlayers.Value = hearDead;
 
             // Lighting.
             float nightVision = Plugin.NightVision.Value;
@@ -752,7 +752,7 @@ namespace LethalReplay.UI
             var cam = s.Camera;
             // Converts screen pixels to the 1080-high UI space. On a 1440-pixel screen the factor
             // is 1.333, so the centre of a 2560-wide screen maps to 960.
-            float ui = Screen.height / UiKit.RefHeight;
+            float scale = Screen.height / UiKit.RefHeight;
             foreach (var timeline in s.Data.Players)
             {
                 // The player being watched in first person gets no tag over their own head.
@@ -772,9 +772,9 @@ namespace LethalReplay.UI
                 {
                     continue;
                 }
-                float x = viewport.x * Screen.width / ui;
+                float x = viewport.x * Screen.width / scale;
                 // Viewport y grows upward while UI y grows downward.
-                float y = (1f - viewport.y) * Screen.height / ui;
+                float y = (1f - viewport.y) * Screen.height / scale;
                 string name = timeline.NameAt(s.Clock.Time);
                 float width = Mathf.Clamp(name.Length * 11f + 20f, 60f, 260f);
                 // The tag sits 30 px above the head point.
